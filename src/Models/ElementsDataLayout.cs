@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+
+namespace DalsaLix.Models
+{
+    /// <summary>
+    /// Post-decompression layout (selementdata.bin) derived from purchase_list / stylealbum / map reference clients.
+    /// MD5 appears after table 12; smaller modules follow after tables 22 and 55.
+    /// </summary>
+    public class ElementsDataLayout
+    {
+        public int PaddingBeforeLastTableBytes { get; set; }
+        public List<int> Md5CheckpointAfterTableIds { get; set; } = new();
+        public List<int> MetadataBlockAfterTableIds { get; set; } = new();
+
+        /// <summary>
+        /// Table ids after which MD5 and metadata blocks occur; the reader and writer must agree on
+        /// these lists or later tables are misaligned.
+        /// </summary>
+        public static ElementsDataLayout Default { get; } = new()
+        {
+            PaddingBeforeLastTableBytes = 104,
+            Md5CheckpointAfterTableIds = new List<int> { 12, 35, 61, 102 },
+            MetadataBlockAfterTableIds = new List<int> { 22, 55 }
+        };
+    }
+}
