@@ -76,7 +76,7 @@ namespace DalsaLix
                 // of the current data. Tables are matched by name only.
                 var tables = configParser.ParseConfig(configPath);
 
-                var dataReader = new ElementDataReader();
+                var dataReader = new ElementDataReaderV2();
                 dataReader.LoadData(tables, _sourceFilePath);
 
                 // Find the selected table in the source data
@@ -89,6 +89,8 @@ namespace DalsaLix
                     return;
                 }
 
+                // LoadData reads the table headers only; the rows are read here.
+                dataReader.LoadTableDataOnDemand(_sourceTable, _sourceFilePath);
                 UpdateStatus();
             }
             catch (Exception ex)

@@ -51,10 +51,21 @@ public static class CryptoService
     }
 
     /// <summary>
-    /// Cached config files are always stored encrypted.
+    /// Cached config files are stored encrypted; a config the user picks is plain UTF-8 text,
+    /// which the random IV and ciphertext of an encrypted file never are.
     /// </summary>
     public static bool IsEncrypted(string filePath)
     {
-        return File.Exists(filePath);
+        if (!File.Exists(filePath))
+            return false;
+        try
+        {
+            new UTF8Encoding(false, true).GetString(File.ReadAllBytes(filePath));
+            return false;
+        }
+        catch (DecoderFallbackException)
+        {
+            return true;
+        }
     }
 }

@@ -211,6 +211,8 @@ public class ElementDataPatcher
             }
 
             Debug.WriteLine($"  Finished writing rows at position {currentPos}");
+            // 表已按新行数重写：RowCount 即文件中的行数（保存后 MarkOriginalRowCount 以此为准）
+            changedTable.RowCount = newRowCount;
 
             // 复制表后面的数据
             var originalTableEnd = changedTable.DataOffset + originalRowCount * rowSize;
@@ -337,9 +339,21 @@ public class ElementDataPatcher
         var buffer = new byte[typeSize];
         var offset = 0;
 
+        // 行的原始字节作底：只含 ID/Name 的行（列表行、被回收的行）其余字段保持原值
+        if (row.TryGetValue("_RawData", out var rawData) && rawData is string rawHex)
+        {
+            var original = Convert.FromHexString(rawHex.Replace(" ", ""));
+            Array.Copy(original, buffer, Math.Min(original.Length, typeSize));
+        }
+
         foreach (var field in table.Fields)
         {
-            var value = row.ContainsKey(field.Name) ? row[field.Name] : GetDefaultValue(field);
+            // 行中没有的字段保留底（原始字节，新行为 0）
+            if (!row.TryGetValue(field.Name, out var value))
+            {
+                offset += field.GetByteSize();
+                continue;
+            }
 
             if (field.DataType.ToLower() == "int32")
             {
@@ -364,9 +378,9 @@ public class ElementDataPatcher
             }
             else if (field.DataType.ToLower().StartsWith("byte:"))
             {
-                // 字节数组直接复制
+                // 字节数组直接复制；从 SQLite 缓存同步回来的值是 JSON 的 base64 字符串
                 var length = int.Parse(field.DataType.Split(':')[1]);
-                var bytes = value as byte[] ?? new byte[length];
+                var bytes = value as byte[] ?? (value is string base64 ? Convert.FromBase64String(base64) : new byte[length]);
 
                 var copyLength = Math.Min(bytes.Length, length);
                 Array.Copy(bytes, 0, buffer, offset, copyLength);
@@ -398,26 +412,9 @@ public class ElementDataPatcher
         // UTF-16LE编码（Windows默认）
         var strBytes = System.Text.Encoding.Unicode.GetBytes(value);
         var copyLength = Math.Min(strBytes.Length, fixedLength - 2); // -2给NUL结尾
+        // 先清零整个字段（底是原始字节，旧字符串可能更长）
+        Array.Clear(data, offset, fixedLength);
         Array.Copy(strBytes, 0, data, offset, copyLength);
-
-        // 剩余部分保持为0（已经默认为0）
-    }
-
-    /// <summary>
-    /// 获取字段默认值
-    /// </summary>
-    private object? GetDefaultValue(ElementField field)
-    {
-        return field.DataType.ToLower() switch
-        {
-            "int32" => 0,
-            "float" => 0.0f,
-            "double" => 0.0,
-            "int64" => 0L,
-            var type when type.StartsWith("wstring:") => "",
-            var type when type.StartsWith("byte:") => new byte[int.Parse(type.Split(':')[1])],
-            _ => 0
-        };
     }
 
     /// <summary>

@@ -294,9 +294,9 @@ public class ElementDataReaderV2
             table.Rows.Add(row);
         }
 
-        // 标记为已加载
+        // 标记为已加载（IsDataLoaded 由 Rows 推出时无 setter，跳过）
         var metadataLoadedProp = typeof(ElementTable).GetProperty("IsDataLoaded");
-        if (metadataLoadedProp != null)
+        if (metadataLoadedProp != null && metadataLoadedProp.CanWrite)
         {
             metadataLoadedProp.SetValue(table, true);
         }
@@ -688,7 +688,7 @@ public class ElementDataReaderV2
 
                 row[field.Name] = value;
                 // The offset follows the config sizes, not the file's type size. Bytes past the
-                // last configured field are left unparsed and are written as zeros on save.
+                // last configured field are left unparsed; the save keeps them from _RawData.
                 offset += field.GetByteSize();
             }
             catch (Exception ex)

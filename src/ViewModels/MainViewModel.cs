@@ -536,6 +536,7 @@ namespace DalsaLix.ViewModels
 
                 int fieldCount = row.Count;
                 string name = row.TryGetValue("Name", out var nameObj) && nameObj != null ? nameObj.ToString() ?? "" : "";
+                row.TryGetValue("_RawData", out var rawData);
                 // Clears in place rather than swapping in a new dictionary, so all collections
                 // that hold this row see the reduced form.
                 row.Clear();
@@ -544,7 +545,9 @@ namespace DalsaLix.ViewModels
                 // This marker tells OnSelectedRowChanged that the row must be reloaded in full the
                 // next time it is selected.
                 row["_ListOnly"] = true;
-                Debug.WriteLine($"♻\uFE0F Evicted record {recordId} from RAM ({fieldCount} → 3 fields)");
+                // The original bytes stay: a save that rewrites the table writes this row from them.
+                if (rawData != null) row["_RawData"] = rawData;
+                Debug.WriteLine($"♻\uFE0F Evicted record {recordId} from RAM ({fieldCount} → {row.Count} fields)");
             }
             catch (Exception ex)
             {
@@ -1171,6 +1174,8 @@ namespace DalsaLix.ViewModels
             {
                 SelectedTable.Rows.Remove(row);
                 SelectedTable.Rows.Insert(0, row);
+                // The row count is unchanged, so only this flag makes the save rewrite the table.
+                SelectedTable.HasStructureChange = true;
             }
             
             // Move in _allRows
@@ -1202,6 +1207,7 @@ namespace DalsaLix.ViewModels
             {
                 SelectedTable.Rows.Remove(row);
                 SelectedTable.Rows.Add(row);
+                SelectedTable.HasStructureChange = true;
             }
 
             // Move in _allRows

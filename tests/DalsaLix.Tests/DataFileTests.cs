@@ -69,4 +69,112 @@ public class DataFileTests
         Assert.Equal(expected, File.ReadAllBytes(copy));
         Assert.Equal("Greater Potion", new ElementDataReaderV2().LoadRecordFullData(Open(config, copy)[0], 1, copy)!["Name"]);
     }
+
+    private static readonly List<string> ListFields = new() { "ID", "Name" };
+
+    /// <summary>The item table as the records list loads it, its count marked as after a load.</summary>
+    private static (string Dir, string Config, string Data, List<ElementTable> Tables) OpenItemList()
+    {
+        var (dir, config, data) = Sample.Create();
+        var tables = Open(config, data);
+        new ElementDataReaderV2().LoadTableFieldsSelectively(tables[0], data, ListFields);
+        tables[0].MarkOriginalRowCount();
+        return (dir, config, data, tables);
+    }
+
+    private static List<Dictionary<string, object?>> ReadItems(string config, string data)
+    {
+        var items = Open(config, data)[0];
+        var reader = new ElementDataReaderV2();
+        return Enumerable.Range(0, items.RowCount).Select(i => reader.LoadRecordFullData(items, i, data)!).ToList();
+    }
+
+    private static void AssertSampleItem(object[] expected, Dictionary<string, object?> row)
+    {
+        Assert.Equal(expected, new[] { "ID", "Name", "Icon_Path_ID", "Price", "Stamp", "Weight", "Flags" }.Select(f => row[f]));
+    }
+
+    [Fact]
+    public void PlainConfigParses()
+    {
+        var tables = new ConfigParser().ParseConfig(Sample.Create().Config);
+        Assert.Equal(4, tables.Count);
+        Assert.Equal(new[] { "ID", "Name", "Icon_Path_ID", "Price", "Stamp", "Weight", "Flags" }, tables[0].Fields.Select(f => f.Name));
+        Assert.Equal(Sample.ItemRowSize, tables[0].CalculateRowSize());
+    }
+
+    [Fact]
+    public void BrowsingATableListsItsIdsAndNames()
+    {
+        var items = OpenItemList().Tables[0];
+        Assert.True(items.IsDataLoaded);
+        Assert.Equal(Sample.Items.Select(r => r[0]), items.Rows.Select(r => r["ID"]));
+        Assert.Equal(Sample.Items.Select(r => r[1]), items.Rows.Select(r => r["Name"]));
+    }
+
+    [Fact]
+    public void AddingARowToAListedTableKeepsTheOtherRowsWhole()
+    {
+        var (_, config, data, tables) = OpenItemList();
+        tables[0].Rows.Add(new Dictionary<string, object> { ["ID"] = 1004, ["Name"] = "New Item" });
+        var patcher = new ElementDataPatcher();
+        patcher.SetDirtyRecords(new Dictionary<int, HashSet<int>> { [0] = new() { 1004 } });
+        patcher.SaveData(tables, data, data);
+
+        var rows = ReadItems(config, data);
+        Assert.Equal(4, rows.Count);
+        for (int i = 0; i < 3; i++)
+            AssertSampleItem(Sample.Items[i], rows[i]);
+        Assert.Equal("New Item", rows[3]["Name"]);
+        Assert.Equal(0, rows[3]["Price"]);
+        Assert.Equal(Sample.Monsters[1][1], new ElementDataReaderV2().LoadRecordFullData(Open(config, data)[2], 1, data)!["Name"]);
+    }
+
+    [Fact]
+    public void ASaveAfterAStructureChangeSaveChangesNothing()
+    {
+        var (_, _, data, tables) = OpenItemList();
+        tables[0].Rows.RemoveAt(1);
+        var patcher = new ElementDataPatcher();
+        patcher.SaveData(tables, data, data);
+        // as VersionCacheManager resets the tables after a successful save
+        tables[0].MarkOriginalRowCount();
+        tables[0].HasStructureChange = false;
+        var afterFirstSave = File.ReadAllBytes(data);
+
+        patcher.SaveData(tables, data, data);
+
+        Assert.Equal(afterFirstSave, File.ReadAllBytes(data));
+    }
+
+    [Fact]
+    public void AByteFieldSyncedFromTheCacheAsBase64KeepsItsBytes()
+    {
+        var (_, config, data) = Sample.Create();
+        var tables = Open(config, data);
+        new ElementDataReaderV2().LoadTableDataOnDemand(tables[0], data);
+        tables[0].Rows[0]["Flags"] = Convert.ToBase64String(new byte[] { 5, 6, 7, 8 });
+        var patcher = new ElementDataPatcher();
+        patcher.SetDirtyRecords(new Dictionary<int, HashSet<int>> { [0] = new() { 1001 } });
+        patcher.SaveData(tables, data, data);
+
+        Assert.Equal(new byte[] { 5, 6, 7, 8 }, ReadItems(config, data)[0]["Flags"]);
+    }
+
+    [Fact]
+    public void ATableFlaggedWithAStructureChangeIsWrittenInItsNewOrder()
+    {
+        var (_, config, data, tables) = OpenItemList();
+        var rows = tables[0].Rows;
+        var last = rows[2];
+        rows.RemoveAt(2);
+        rows.Insert(0, last);
+        tables[0].HasStructureChange = true;
+        new ElementDataPatcher().SaveData(tables, data, data);
+
+        var saved = ReadItems(config, data);
+        AssertSampleItem(Sample.Items[2], saved[0]);
+        AssertSampleItem(Sample.Items[0], saved[1]);
+        AssertSampleItem(Sample.Items[1], saved[2]);
+    }
 }
