@@ -15,14 +15,14 @@ namespace DalsaLix.Services;
 public class ConfigRepository
 {
     private static readonly HttpClient _httpClient = new();
-    private static readonly string RemoteConfigsBaseUrl =
-        "http://203.0.113.10:88/api/configs";
-    private static readonly string RemoteFieldMappingsUrl =
-        "http://203.0.113.10:88/api/json/field_mappings.json";
-    private static readonly string RemoteTableReferencesUrl =
-        "http://203.0.113.10:88/api/json/table_references.json";
-    private static readonly string RemotePointMappingUrl =
-        "http://203.0.113.10:88/api/json/point_mapping.txt";
+    private static string RemoteConfigsBaseUrl =>
+        AppConstants.API_BASE_URL + "/configs";
+    private static string RemoteFieldMappingsUrl =>
+        AppConstants.API_BASE_URL + "/json/field_mappings.json";
+    private static string RemoteTableReferencesUrl =>
+        AppConstants.API_BASE_URL + "/json/table_references.json";
+    private static string RemotePointMappingUrl =>
+        AppConstants.API_BASE_URL + "/json/point_mapping.txt";
 
     private static readonly string ConfigCacheRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache", "config");
     private static readonly string JsonCacheRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache", "json");

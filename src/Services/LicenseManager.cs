@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using DalsaLix.Models;
 
 using CSharpSQLite = Microsoft.Data.Sqlite.SqliteConnection;
 using CSharpSQLitePath = Microsoft.Data.Sqlite.SqliteConnectionStringBuilder;
@@ -84,7 +85,7 @@ namespace DalsaLix.Services
         {
             try
             {
-                string url = "http://203.0.113.10:88/api/register.php";
+                string url = AppConstants.API_BASE_URL + "/register.php";
                 
                 var content = new FormUrlEncodedContent(new[]
                 {
@@ -119,7 +120,7 @@ namespace DalsaLix.Services
 
             try
             {
-                string url = "http://203.0.113.10:88/api/login.php";
+                string url = AppConstants.API_BASE_URL + "/login.php";
                 
                 var content = new FormUrlEncodedContent(new[]
                 {
@@ -132,7 +133,7 @@ namespace DalsaLix.Services
                 string responseString = await httpResponse.Content.ReadAsStringAsync();
 
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                var result = JsonSerializer.Deserialize<ApiResponse<LicensePayload>>(responseString, options);
+                var result = JsonSerializer.Deserialize<ApiResponse<LicenseData>>(responseString, options);
 
                 if (result == null)
                 {
@@ -174,7 +175,7 @@ namespace DalsaLix.Services
             }
         }
 
-        private void SaveOfflineCache(string hwid, string email, string rawPassword, LicensePayload data)
+        private void SaveOfflineCache(string hwid, string email, string rawPassword, LicenseData data)
         {
             try
             {
@@ -283,30 +284,6 @@ namespace DalsaLix.Services
         {
             [System.Text.Json.Serialization.JsonPropertyName("data")]
             public T? Data { get; set; }
-        }
-
-        private class LicensePayload
-        {
-            [System.Text.Json.Serialization.JsonPropertyName("name")]
-            public string? Name { get; set; }
-
-            [System.Text.Json.Serialization.JsonPropertyName("email")]
-            public string Email { get; set; } = string.Empty;
-
-            [System.Text.Json.Serialization.JsonPropertyName("hwid")]
-            public string Hwid { get; set; } = string.Empty;
-
-            [System.Text.Json.Serialization.JsonPropertyName("active")]
-            public bool Active { get; set; }
-
-            [System.Text.Json.Serialization.JsonPropertyName("expiry_date")]
-            public DateTime? ExpiryDate { get; set; }
-
-            [System.Text.Json.Serialization.JsonPropertyName("days_left")]
-            public int DaysLeft { get; set; }
-
-            [System.Text.Json.Serialization.JsonPropertyName("server_time")]
-            public DateTime ServerTime { get; set; }
         }
     }
 }

@@ -3,13 +3,14 @@ using System.Text;
 namespace DalsaLix.Tests;
 
 /// <summary>
-/// Writes the sample: the plain-text config Sample/JD_v7.cfg and a matching elements.data
-/// (version 7), each in a fresh folder.
+/// Writes the sample: the plain-text config that the stand-in API server serves
+/// (stubs/ApiServer/files/configs/JD_v7.cfg) and a matching elements.data (version 7), each in
+/// a fresh folder.
 /// </summary>
 public static class Sample
 {
     public const int Version = 7;
-    public static readonly string ConfigFile = Path.Combine(AppContext.BaseDirectory, "Sample", "JD_v7.cfg");
+    public static readonly string ConfigFile = Path.Combine(AppContext.BaseDirectory, "files", "configs", "JD_v7.cfg");
 
     public static readonly object[][] Items =
     {
