@@ -114,6 +114,7 @@ namespace DalsaLix
             // Ensure event subscription
             if (ViewModel != null)
             {
+                ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
                 ViewModel.PropertyChanged += ViewModel_PropertyChanged;
                 ViewModel.RowPropertyChanged -= ViewModel_RowPropertyChanged;
                 ViewModel.RowPropertyChanged += ViewModel_RowPropertyChanged;
@@ -1546,6 +1547,15 @@ namespace DalsaLix
             if (ViewModel != null)
                 ViewModel.IsSearchLinearMode = false;
         }
+
+        /// <summary>
+        /// Hands what the user types to the view model, which applies it to SearchText once typing stops.
+        /// </summary>
+        private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (sender is TextBox textBox)
+                ViewModel?.QueueSearch(textBox.Text);
+        }
         
         /// <summary>
         /// ViewModel requests to navigate to a different table and select record
@@ -1625,6 +1635,23 @@ namespace DalsaLix
             }
         }
 
+
+        /// <summary>
+        /// The first visual descendant of type T under parent, depth first; null when there is none.
+        /// </summary>
+        private T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match)
+                    return match;
+                var descendant = FindVisualChild<T>(child);
+                if (descendant != null)
+                    return descendant;
+            }
+            return null;
+        }
         
         /// <summary>
         /// Navigate to the original source table and highlight the selected record

@@ -8,13 +8,6 @@ using DalsaLix.Services;
 
 namespace DalsaLix.Controls
 {
-    // Event args cho QuickEdit
-    public class ItemQuickEditEventArgs : EventArgs
-    {
-        public int ItemId { get; set; }
-        public Dictionary<string, object?> UpdatedProperties { get; set; } = new();
-    }
-
     public partial class GiftBagPreviewControl : UserControl
     {
         private const int MAX_ITEMS = 16;

@@ -1031,7 +1031,7 @@ public partial class NpcShopPreviewControl : UserControl
 
             // Use IconAtlasService to load icon images
             // Search the valid item source tables in order
-            var itemSourceTables = TableReferenceManager.Instance.GetValidItemSourceTables();
+            var itemSourceTables = TableReferenceManager.Instance.GetValidItemSourceTables(0);
             
             foreach (var tableId in itemSourceTables)
             {
