@@ -405,6 +405,8 @@ public partial class ReplaceCrossVersionDialog : Window
             .ToList();
             
         if (stringFields.Count == 0) return 0;
+        // Each record that gets a value is marked dirty and cached, so the save writes it.
+        var mainViewModel = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
 
         foreach (var targetRow in targetTable.Rows)
         {
@@ -418,6 +420,7 @@ public partial class ReplaceCrossVersionDialog : Window
             var sourceRow = sourceTable.Rows.FirstOrDefault(r => r.ContainsKey("ID") && Equals(r["ID"], recordId));
             if (sourceRow == null) continue;
 
+            var replacedBefore = replacedCount;
             foreach (var field in stringFields)
             {
                 if (sourceRow.ContainsKey(field.Name))
@@ -429,6 +432,8 @@ public partial class ReplaceCrossVersionDialog : Window
                     replacedCount++;
                 }
             }
+            if (replacedCount > replacedBefore)
+                mainViewModel?.MarkRecordChanged(targetTable, targetRow);
         }
 
         return replacedCount;

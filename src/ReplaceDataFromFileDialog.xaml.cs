@@ -248,6 +248,8 @@ namespace DalsaLix
                                      List<ElementField> selectedFields)
         {
             int replacedCount = 0;
+            // Each replaced record is marked dirty and cached, so the save writes it.
+            var mainViewModel = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
 
             // Build lookup dictionary from source table by ID
             var sourceLookup = new Dictionary<int, Dictionary<string, object>>();
@@ -291,6 +293,7 @@ namespace DalsaLix
                 if (rowUpdated)
                 {
                     replacedCount++;
+                    mainViewModel?.MarkRecordChanged(targetTable, targetRow);
                 }
             }
 

@@ -299,6 +299,8 @@ namespace DalsaLix
             StringComparison comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 
             int replaceCount = 0;
+            // Each replaced record is marked dirty and cached, so the save writes it.
+            var mainViewModel = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
 
             // _matches is not cleared afterwards, so a second Replace All works on the same rows
             // with the same find text.
@@ -348,6 +350,7 @@ namespace DalsaLix
                         object convertedValue = ConvertValue(newValue, field.DataType);
                         match.Row[match.FieldName] = convertedValue;
                         replaceCount++;
+                        mainViewModel?.MarkRecordChanged(match.Table, match.Row);
                     }
                     catch
                     {

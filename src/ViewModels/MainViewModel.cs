@@ -631,6 +631,122 @@ namespace DalsaLix.ViewModels
         }
 
         [RelayCommand]
+        private void OpenReplaceCrossVersionDialog()
+        {
+            if (!IsDataLoaded)
+                return;
+
+            var dialog = new ReplaceCrossVersionDialog(Tables.ToList(), DataPath, ConfigPath);
+            dialog.Owner = System.Windows.Application.Current.MainWindow;
+            dialog.ShowDialog();
+        }
+
+        [RelayCommand]
+        private void OpenReplaceDataFromFileDialog()
+        {
+            if (!IsDataLoaded)
+                return;
+
+            var dialog = new ReplaceDataFromFileDialog(Tables.ToList());
+            dialog.Owner = System.Windows.Application.Current.MainWindow;
+            dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// Tells the save about a record a dialog changed: marks it dirty, writes it to the cache
+        /// (and the item cache) and flags unsaved changes.
+        /// </summary>
+        public void MarkRecordChanged(ElementTable table, Dictionary<string, object?> row)
+        {
+            if (string.IsNullOrEmpty(DataPath) || !row.TryGetValue("ID", out var idObj) || idObj == null)
+                return;
+
+            _versionCacheManager.MarkRecordDirty(table.Id, ConvertToRecordId(idObj));
+            _versionCacheManager.UpdateRecordInCache(table, row, DataPath);
+            _itemCacheManager.UpdateItem(table, row, DataPath);
+            HasUnsavedChanges = true;
+        }
+
+        // ==================== IMPORT TEXT FILES ====================
+
+        /// <summary>
+        /// Every record the dialog parsed becomes a new record of the selected table.
+        /// </summary>
+        [RelayCommand]
+        private void OpenImportDataDialog()
+        {
+            if (!IsDataLoaded || SelectedTable == null)
+                return;
+
+            var dialog = new ImportDataDialog(SelectedTable);
+            dialog.Owner = System.Windows.Application.Current.MainWindow;
+            if (dialog.ShowDialog() != true)
+                return;
+
+            var parser = new TextImportParser();
+            int added = 0, skipped = 0;
+            foreach (var data in dialog.ImportedDataList)
+            {
+                if (parser.ValidateRequiredFields(data, SelectedTable).Count > 0)
+                {
+                    skipped++;
+                    continue;
+                }
+                parser.FillDefaultValues(data, SelectedTable);
+                if (AddOrReplaceImportedRecord(data, ConvertToRecordId(data["ID"]), askOnCollision: false) != null)
+                    added++;
+            }
+
+            StatusMessage = $"Đã import {added} record vào {SelectedTable.Name}";
+            MessageBox.Show($"Đã import {added} record mới vào bảng {SelectedTable.Name}." +
+                (skipped > 0 ? $"\nBỏ qua {skipped} record không có ID." : ""),
+                "Import Data", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        /// <summary>
+        /// Imports one template file (.datatemplate or .txt) after the user confirms its ID and Name.
+        /// </summary>
+        [RelayCommand]
+        private void OpenImportTemplateDialog()
+        {
+            if (!IsDataLoaded || SelectedTable == null)
+                return;
+
+            var openDialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = "Data Template (*.datatemplate;*.txt)|*.datatemplate;*.txt|All Files (*.*)|*.*"
+            };
+            if (openDialog.ShowDialog() != true)
+                return;
+
+            try
+            {
+                var parser = new TextImportParser();
+                var data = parser.ParseTextFile(openDialog.FileName, SelectedTable);
+                // 0 means the file names no table
+                if (parser.LastImportedTableId != 0 && parser.LastImportedTableId != SelectedTable.Id)
+                {
+                    MessageBox.Show($"Mẫu dữ liệu này thuộc về Table {parser.LastImportedTableId}, không thể import vào Table {SelectedTable.Id}.", "Lỗi Import", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+
+                var dialog = new ImportTemplateDialog(data, parser.LastImportedElementsVersion, SelectedTable.Id, SelectedTable.Name);
+                dialog.Owner = System.Windows.Application.Current.MainWindow;
+                if (dialog.ShowDialog() != true)
+                    return;
+
+                parser.FillDefaultValues(dialog.ImportedData, SelectedTable);
+                int? finalId = AddOrReplaceImportedRecord(dialog.ImportedData, ConvertToRecordId(dialog.ImportedData["ID"]), askOnCollision: true);
+                if (finalId != null)
+                    MessageBox.Show($"Import thành công record với ID: {finalId}!", "Thành công", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("File format is invalid or corrupted. Error: " + ex.Message, "Lỗi Import", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        [RelayCommand]
         private void OpenLotteryEdit()
         {
             MessageBox.Show("Tính năng Lottery Edit đang phát triển.", "Coming Soon", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1322,114 +1438,8 @@ namespace DalsaLix.ViewModels
                             return;
                         }
 
-                        var existingRow = SelectedTable.Rows.FirstOrDefault(r => 
-                            r.TryGetValue("ID", out var id) && id != null && ConvertToRecordId(id) == importedId);
-
-                        int finalId = importedId;
-                        Dictionary<string, object?> targetRow;
-
-                        if (existingRow != null)
-                        {
-                            // ID COLLISION: Ask user
-                            var result = MessageBox.Show(
-                                $"ID {importedId} đã tồn tại trong bảng này.\n\n" +
-                                "Bạn muốn xử lý thế nào?\n" +
-                                "[Yes] Thay thế dữ liệu cũ\n" +
-                                "[No] Tạo thành bản ghi mới (Tự động cấp ID mới)",
-                                "Trùng lặp ID", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-
-                            if (result == MessageBoxResult.Cancel) return;
-
-                            if (result == MessageBoxResult.Yes)
-                            {
-                                targetRow = existingRow;
-                            }
-                            else
-                            {
-                                // Assign new ID
-                                finalId = 1;
-                                if (SelectedTable.Rows.Count > 0)
-                                {
-                                    // The new ID is the highest ID plus 1, the same rule as
-                                    // cloning.
-                                    finalId = SelectedTable.Rows.Max(r => 
-                                        r.TryGetValue("ID", out var v) && v != null ? ConvertToRecordId(v) : 0) + 1;
-                                }
-                                
-                                targetRow = new Dictionary<string, object?>();
-                                SelectedTable.Rows.Add(targetRow);
-                                _allRows.Add(targetRow);
-                                CurrentRows.Add(targetRow);
-                            }
-                        }
-                        else
-                        {
-                            // No collision, create new row
-                            targetRow = new Dictionary<string, object?>();
-                            SelectedTable.Rows.Add(targetRow);
-                            _allRows.Add(targetRow);
-                            CurrentRows.Add(targetRow);
-                        }
-
-                        // 3. Apply values from template (except internal/temp keys)
-                        targetRow["ID"] = finalId;
-                        foreach (var kvp in importData)
-                        {
-                            if (kvp.Key == "ID" || kvp.Key == "_TemplateTableId") continue;
-                            
-                            // Type-aware conversion from JsonElement
-                            var field = SelectedTable.Fields.FirstOrDefault(f => f.Name == kvp.Key);
-                            // Values are converted to the config's field type so the saved record
-                            // keeps its binary types; if the conversion throws, the raw JSON text
-                            // is stored.
-                            if (field != null && kvp.Value is System.Text.Json.JsonElement elem)
-                            {
-                                string type = field.DataType.ToLower();
-                                object? finalVal = null;
-
-                                try
-                                {
-                                    if (elem.ValueKind == System.Text.Json.JsonValueKind.Null) finalVal = null;
-                                    else if (type == "int32") finalVal = elem.GetInt32();
-                                    else if (type == "int64") finalVal = elem.GetInt64();
-                                    else if (type == "float") finalVal = elem.GetSingle();
-                                    else if (type == "double") finalVal = elem.GetDouble();
-                                    else if (type == "int16") finalVal = elem.GetInt16();
-                                    else if (type == "byte") finalVal = elem.GetByte();
-                                    else finalVal = elem.GetString();
-                                }
-                                catch { finalVal = elem.ToString(); }
-
-                                targetRow[kvp.Key] = finalVal;
-                            }
-                            else
-                            {
-                                // Keys with no matching field definition keep the raw deserialized
-                                // value, usually a JsonElement.
-                                targetRow[kvp.Key] = kvp.Value;
-                            }
-                        }
-
-                        // Refresh UI if selected row was replaced or current row changed
-                        if (targetRow == SelectedRow)
-                        {
-                            // FORCE UI REFRESH: Since dictionary reference is unchanged, DataGrid won't auto-update.
-                            UpdateSelectedRowProperties();
-                            OnPropertyValueChanged("Name"); // Ensure title updates
-                        }
-                        else
-                        {
-                            SelectedRow = targetRow;
-                        }
-
-                        HasUnsavedChanges = true;
-                        if (!string.IsNullOrEmpty(DataPath))
-                        {
-                            // This runs after OnPropertyValueChanged above, so a replaced record
-                            // is marked dirty and cached again; doing it twice is harmless.
-                            _versionCacheManager.MarkRecordDirty(SelectedTable.Id, finalId);
-                            _versionCacheManager.UpdateRecordInCache(SelectedTable, targetRow, DataPath);
-                        }
+                        int? finalId = AddOrReplaceImportedRecord(importData, importedId, askOnCollision: true);
+                        if (finalId == null) return;
 
                         MessageBox.Show($"Import thành công record với ID: {finalId}!", "Thành công", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
@@ -1439,6 +1449,127 @@ namespace DalsaLix.ViewModels
                     MessageBox.Show("File format is invalid or corrupted. Error: " + ex.Message, "Lỗi Import", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
+        }
+
+        /// <summary>
+        /// Adds an imported record to the selected table, or, when its ID is taken and the user
+        /// answers Yes, replaces that record; a new record whose ID is taken gets the highest ID
+        /// plus 1. The record is cached and marked dirty. Returns its ID, or null when cancelled.
+        /// </summary>
+        private int? AddOrReplaceImportedRecord(Dictionary<string, object?> importData, int importedId, bool askOnCollision)
+        {
+            if (SelectedTable == null) return null;
+
+            var existingRow = SelectedTable.Rows.FirstOrDefault(r => 
+                r.TryGetValue("ID", out var id) && id != null && ConvertToRecordId(id) == importedId);
+
+            int finalId = importedId;
+            Dictionary<string, object?> targetRow;
+
+            if (existingRow != null)
+            {
+                // ID COLLISION: Ask user, or add it as a new record when not asking
+                var result = !askOnCollision ? MessageBoxResult.No : MessageBox.Show(
+                    $"ID {importedId} đã tồn tại trong bảng này.\n\n" +
+                    "Bạn muốn xử lý thế nào?\n" +
+                    "[Yes] Thay thế dữ liệu cũ\n" +
+                    "[No] Tạo thành bản ghi mới (Tự động cấp ID mới)",
+                    "Trùng lặp ID", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+
+                if (result == MessageBoxResult.Cancel) return null;
+
+                if (result == MessageBoxResult.Yes)
+                {
+                    targetRow = existingRow;
+                }
+                else
+                {
+                    // Assign new ID
+                    finalId = 1;
+                    if (SelectedTable.Rows.Count > 0)
+                    {
+                        // The new ID is the highest ID plus 1, the same rule as
+                        // cloning.
+                        finalId = SelectedTable.Rows.Max(r => 
+                            r.TryGetValue("ID", out var v) && v != null ? ConvertToRecordId(v) : 0) + 1;
+                    }
+                    
+                    targetRow = new Dictionary<string, object?>();
+                    SelectedTable.Rows.Add(targetRow);
+                    _allRows.Add(targetRow);
+                    CurrentRows.Add(targetRow);
+                }
+            }
+            else
+            {
+                // No collision, create new row
+                targetRow = new Dictionary<string, object?>();
+                SelectedTable.Rows.Add(targetRow);
+                _allRows.Add(targetRow);
+                CurrentRows.Add(targetRow);
+            }
+
+            // 3. Apply values from template (except internal/temp keys)
+            targetRow["ID"] = finalId;
+            foreach (var kvp in importData)
+            {
+                if (kvp.Key == "ID" || kvp.Key == "_TemplateTableId") continue;
+                
+                // Type-aware conversion from JsonElement
+                var field = SelectedTable.Fields.FirstOrDefault(f => f.Name == kvp.Key);
+                // Values are converted to the config's field type so the saved record
+                // keeps its binary types; if the conversion throws, the raw JSON text
+                // is stored.
+                if (field != null && kvp.Value is System.Text.Json.JsonElement elem)
+                {
+                    string type = field.DataType.ToLower();
+                    object? finalVal = null;
+
+                    try
+                    {
+                        if (elem.ValueKind == System.Text.Json.JsonValueKind.Null) finalVal = null;
+                        else if (type == "int32") finalVal = elem.GetInt32();
+                        else if (type == "int64") finalVal = elem.GetInt64();
+                        else if (type == "float") finalVal = elem.GetSingle();
+                        else if (type == "double") finalVal = elem.GetDouble();
+                        else if (type == "int16") finalVal = elem.GetInt16();
+                        else if (type == "byte") finalVal = elem.GetByte();
+                        else finalVal = elem.GetString();
+                    }
+                    catch { finalVal = elem.ToString(); }
+
+                    targetRow[kvp.Key] = finalVal;
+                }
+                else
+                {
+                    // Keys with no matching field definition keep the raw deserialized
+                    // value, usually a JsonElement.
+                    targetRow[kvp.Key] = kvp.Value;
+                }
+            }
+
+            // Refresh UI if selected row was replaced or current row changed
+            if (targetRow == SelectedRow)
+            {
+                // FORCE UI REFRESH: Since dictionary reference is unchanged, DataGrid won't auto-update.
+                UpdateSelectedRowProperties();
+                OnPropertyValueChanged("Name"); // Ensure title updates
+            }
+            else
+            {
+                SelectedRow = targetRow;
+            }
+
+            HasUnsavedChanges = true;
+            if (!string.IsNullOrEmpty(DataPath))
+            {
+                // This runs after OnPropertyValueChanged above, so a replaced record
+                // is marked dirty and cached again; doing it twice is harmless.
+                _versionCacheManager.MarkRecordDirty(SelectedTable.Id, finalId);
+                _versionCacheManager.UpdateRecordInCache(SelectedTable, targetRow, DataPath);
+            }
+
+            return finalId;
         }
 
         // ==================== CLEANUP ====================
