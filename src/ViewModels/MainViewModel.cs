@@ -1755,8 +1755,14 @@ namespace DalsaLix.ViewModels
                             // the cache and have no file position.
                             if (fullRow == null && rowIndex >= 0 && rowIndex < SelectedTable.OriginalRowCount)
                             {
-                                fullRow = _dataReader.LoadRecordFullData(SelectedTable, rowIndex, DataPath);
-                                loadedFromFile = true;
+                                var fileRow = _dataReader.LoadRecordFullData(SelectedTable, rowIndex, DataPath);
+                                // After a delete or a move the list index is no longer the file
+                                // position; another record's data must not replace this row's.
+                                if (fileRow != null && ConvertToRecordId(fileRow.GetValueOrDefault("ID")) == recordId)
+                                {
+                                    fullRow = fileRow;
+                                    loadedFromFile = true;
+                                }
                             }
 
                             if (fullRow != null)
