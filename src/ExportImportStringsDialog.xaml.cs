@@ -85,7 +85,8 @@ namespace DalsaLix
 
                 if (stringFields.Count == 0) continue;
 
-                foreach (var row in table.Rows)
+                // A list-only row of an opened table is read whole from its own bytes.
+                foreach (var row in table.Rows.Select(r => _dataReader.ParseListOnlyRow(table, r) ?? r))
                 {
                     // Rows without an ID cannot be matched on import, so they are never written.
                     if (!row.ContainsKey("ID")) continue;
@@ -201,7 +202,8 @@ namespace DalsaLix
 
                 if (stringFields.Count == 0) continue;
 
-                foreach (var row in table.Rows)
+                // A list-only row of an opened table is read whole from its own bytes.
+                foreach (var row in table.Rows.Select(r => _dataReader.ParseListOnlyRow(table, r) ?? r))
                 {
                     if (!row.ContainsKey("ID")) continue;
                     var recordId = row["ID"];
@@ -371,6 +373,10 @@ namespace DalsaLix
                     errors++;
                     continue;
                 }
+                // A list-only row takes its other fields from its own bytes, so its text fields
+                // can be matched and the cache gets the whole record.
+                if (_dataReader.ParseListOnlyRow(table, row) is { } fullRow)
+                    foreach (var kvp in fullRow) row[kvp.Key] = kvp.Value;
 
                 if (row.ContainsKey(entry.FieldName))
                 {

@@ -1213,14 +1213,22 @@ namespace DalsaLix
                     var addonTable = ViewModel.Tables.FirstOrDefault(t => t.Id == 0);
                     if (addonTable != null)
                     {
+                        // Table 0 may never have been opened, and an opened one holds list-only
+                        // rows: its list is read here, and an addon is taken whole from its bytes.
+                        var reader = new Services.ElementDataReaderV2();
+                        if (!addonTable.IsDataLoaded)
+                            reader.LoadTableFieldsSelectively(addonTable, ViewModel.DataPath, new List<string> { "ID", "Name" });
                         // The lookup scans table 0's rows on every call and matches the ID by its
                         // string form. It returns null when no addon has that ID.
                         PStonePreviewControl.SetAddonLookup(addonId =>
-                            addonTable.Rows.FirstOrDefault(r =>
+                        {
+                            var row = addonTable.Rows.FirstOrDefault(r =>
                                 r.TryGetValue("ID", out var idObj) &&
                                 idObj != null &&
                                 int.TryParse(idObj.ToString(), out int id) &&
-                                id == addonId));
+                                id == addonId);
+                            return row == null ? null : reader.ParseListOnlyRow(addonTable, row) ?? row;
+                        });
                     }
                 }
                 

@@ -15,11 +15,13 @@ namespace DalsaLix
         private readonly List<ElementTable> _tables;
         private ElementTable? _sourceTable;
         private string _sourceFilePath = string.Empty;
+        private readonly string _dataPath;
 
-        public ReplaceDataFromFileDialog(List<ElementTable> tables)
+        public ReplaceDataFromFileDialog(List<ElementTable> tables, string dataPath)
         {
             InitializeComponent();
             _tables = tables;
+            _dataPath = dataPath;
             TableComboBox.ItemsSource = _tables;
             
             // Setting the index raises SelectionChanged, which fills the field list. No source
@@ -248,6 +250,9 @@ namespace DalsaLix
                                      List<ElementField> selectedFields)
         {
             int replacedCount = 0;
+            // A table never opened has no rows yet: its rows are read from the data file first.
+            if (!targetTable.IsDataLoaded)
+                new ElementDataReaderV2().LoadTableDataOnDemand(targetTable, _dataPath);
             // Each replaced record is marked dirty and cached, so the save writes it.
             var mainViewModel = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
 

@@ -398,6 +398,8 @@ public class ElementDataPatcher
             offset += field.GetByteSize();
         }
 
+        // 写入的字节成为行的新底：之后的保存（列表行被整表重写时）从这里开始，而非加载时的旧字节
+        row["_RawData"] = BitConverter.ToString(buffer).Replace("-", " ");
         return buffer;
     }
 

@@ -300,6 +300,8 @@ public class ElementDataReaderV2
         {
             metadataLoadedProp.SetValue(table, true);
         }
+        // 标记原始行数：与 LoadTableDataOnDemand 相同，之后的增删行才会被保存识别
+        table.MarkOriginalRowCount();
 
         System.Diagnostics.Debug.WriteLine($"Loaded {table.RowCount} rows with selective fields [{string.Join(", ", fieldNames)}] for table {table.Id} - {table.Name}");
     }
@@ -498,6 +500,21 @@ public class ElementDataReaderV2
             System.Diagnostics.Debug.WriteLine("LoadRecordFullData: " + ex.Message);
             return null;
         }
+    }
+
+    /// <summary>
+    /// The full record of a list-only row (see LoadTableFieldsSelectively), parsed from its own
+    /// bytes with the values the row holds laid over them; null for any other row.
+    /// </summary>
+    public Dictionary<string, object?>? ParseListOnlyRow(ElementTable table, Dictionary<string, object?> row)
+    {
+        if (row.GetValueOrDefault("_ListOnly") is not true || row.GetValueOrDefault("_RawData") is not string rawHex)
+            return null;
+        var full = ParseRowFromBytes(table, Convert.FromHexString(rawHex.Replace(" ", "")));
+        foreach (var kvp in row)
+            full[kvp.Key] = kvp.Value;
+        full["_ListOnly"] = false;
+        return full;
     }
 
     /// <summary>

@@ -1236,6 +1236,15 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                     return false;
                 }
                 
+                // The rows just written hold the bytes the save wrote (_RawData); their cached
+                // copies take them too, so a row refilled from the cache starts later saves there.
+                foreach (var (tableId, ids) in _dirtyRecords)
+                {
+                    var savedRows = tables.FirstOrDefault(t => t.Id == tableId)?.Rows
+                        .Where(r => r.TryGetValue("ID", out var id) && id != null && ids.Contains(ConvertToRecordId(id)));
+                    if (savedRows != null) UpdateRecordsInCacheBatch(tableId, savedRows, dataPath);
+                }
+
                 // Save successful - clear all dirty flags
                 ClearDirtyFlags();
                 

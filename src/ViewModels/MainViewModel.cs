@@ -647,7 +647,7 @@ namespace DalsaLix.ViewModels
             if (!IsDataLoaded)
                 return;
 
-            var dialog = new ReplaceDataFromFileDialog(Tables.ToList());
+            var dialog = new ReplaceDataFromFileDialog(Tables.ToList(), DataPath);
             dialog.Owner = System.Windows.Application.Current.MainWindow;
             dialog.ShowDialog();
         }
@@ -661,6 +661,10 @@ namespace DalsaLix.ViewModels
             if (string.IsNullOrEmpty(DataPath) || !row.TryGetValue("ID", out var idObj) || idObj == null)
                 return;
 
+            // A list-only row takes its other fields from its own bytes, so the cache holds the
+            // whole record.
+            if (_dataReader.ParseListOnlyRow(table, row) is { } fullRow)
+                foreach (var kvp in fullRow) row[kvp.Key] = kvp.Value;
             _versionCacheManager.MarkRecordDirty(table.Id, ConvertToRecordId(idObj));
             _versionCacheManager.UpdateRecordInCache(table, row, DataPath);
             _itemCacheManager.UpdateItem(table, row, DataPath);
@@ -1764,6 +1768,9 @@ namespace DalsaLix.ViewModels
                                     loadedFromFile = true;
                                 }
                             }
+                            // Otherwise (a row shifted by a delete or a move) the row's own bytes
+                            // hold the record.
+                            fullRow ??= _dataReader.ParseListOnlyRow(SelectedTable, value);
 
                             if (fullRow != null)
                             {

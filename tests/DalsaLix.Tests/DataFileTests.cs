@@ -72,13 +72,12 @@ public class DataFileTests
 
     private static readonly List<string> ListFields = new() { "ID", "Name" };
 
-    /// <summary>The item table as the records list loads it, its count marked as after a load.</summary>
+    /// <summary>The item table as the records list and the search load it: ID and Name only.</summary>
     private static (string Dir, string Config, string Data, List<ElementTable> Tables) OpenItemList()
     {
         var (dir, config, data) = Sample.Create();
         var tables = Open(config, data);
         new ElementDataReaderV2().LoadTableFieldsSelectively(tables[0], data, ListFields);
-        tables[0].MarkOriginalRowCount();
         return (dir, config, data, tables);
     }
 
@@ -113,7 +112,7 @@ public class DataFileTests
     }
 
     [Fact]
-    public void AddingARowToAListedTableKeepsTheOtherRowsWhole()
+    public void AddingARowToATableTheSearchLoadedKeepsTheOtherRowsWhole()
     {
         var (_, config, data, tables) = OpenItemList();
         tables[0].Rows.Add(new Dictionary<string, object> { ["ID"] = 1004, ["Name"] = "New Item" });
@@ -145,6 +144,48 @@ public class DataFileTests
         patcher.SaveData(tables, data, data);
 
         Assert.Equal(afterFirstSave, File.ReadAllBytes(data));
+    }
+
+    private static void Refill(Dictionary<string, object?> row, Dictionary<string, object?> from)
+    {
+        row.Clear();
+        foreach (var kvp in from) row[kvp.Key] = kvp.Value;
+    }
+
+    [Fact]
+    public void AnEditSavedBeforeAStructureChangeIsKept()
+    {
+        var (_, config, data, tables) = OpenItemList();
+        var items = tables[0];
+        var cache = new VersionCacheManager(new ElementDataReaderV2(), "cache", $"instance_{Guid.NewGuid():N}");
+        var row = items.Rows[0];
+        // selected: read whole from the file and cached; edited; saved
+        Refill(row, new ElementDataReaderV2().LoadRecordFullData(items, 0, data)!);
+        cache.UpdateRecordInCache(items, row, data);
+        row["Price"] = 95;
+        cache.MarkRecordDirty(0, 1001);
+        cache.UpdateRecordInCache(items, row, data);
+        Assert.True(cache.SaveDirtyRecordsToDataFile(data, tables));
+        // selected again, from the cache, then left: cut down to its list data
+        Refill(row, cache.LoadSingleRecordFromCache(items, 1001, data)!);
+        Refill(row, new() { ["ID"] = 1001, ["Name"] = row["Name"], ["_ListOnly"] = true, ["_RawData"] = row["_RawData"] });
+        items.Rows.RemoveAt(1);
+        Assert.True(cache.SaveDirtyRecordsToDataFile(data, tables));
+
+        Assert.Equal(95, ReadItems(config, data)[0]["Price"]);
+    }
+
+    [Fact]
+    public void AListOnlyRowIsReadWholeFromItsOwnBytes()
+    {
+        var items = OpenItemList().Tables[0];
+        var reader = new ElementDataReaderV2();
+        items.Rows[2]["Name"] = "Wyrm Scale";
+
+        var full = reader.ParseListOnlyRow(items, items.Rows[2])!;
+
+        AssertSampleItem(new object[] { 1003, "Wyrm Scale", 13, 99999, -7L, 3.75f, new byte[] { 9, 8, 7, 6 } }, full);
+        Assert.Null(reader.ParseListOnlyRow(items, full));
     }
 
     [Fact]
