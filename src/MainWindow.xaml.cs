@@ -570,13 +570,15 @@ namespace DalsaLix
                         string dataType = field.DataType.ToLower();
                         try
                         {
-                            if (dataType == "int32" || dataType == "int64")
+                            if (dataType == "int32")
                             {
                                 // Escape puts back the text saved on focus and writes it to the
-                                // value with the field's type. Int fields parse as int even when
-                                // the type is int64, so an original above int range is stored as
-                                // 0. Unparseable text becomes 0.
+                                // value with the field's type. Unparseable text becomes 0.
                                 prop.Value = int.TryParse(originalValue, out int val) ? val : 0;
+                            }
+                            else if (dataType == "int64")
+                            {
+                                prop.Value = long.TryParse(originalValue, out long val) ? val : 0L;
                             }
                             else if (dataType == "float")
                             {
@@ -629,6 +631,10 @@ namespace DalsaLix
                         {
                             prop.Value = 0;
                             textBox.Text = "0";
+                        }
+                        else if (dataType == "int64" && long.TryParse(text, out long longValue))
+                        {
+                            prop.Value = longValue;
                         }
                         else if (int.TryParse(text, out int intValue))
                         {
@@ -755,6 +761,37 @@ namespace DalsaLix
 
         private void SubscribeToPropertyChanges()
         {
+            if (ViewModel == null) return;
+            // All the record's properties, the ones LoadMoreProperties shows later included; the
+            // handler is removed first so each change reaches it once.
+            foreach (var prop in ViewModel.SelectedRowProperties)
+            {
+                prop.PropertyValueChanged -= EditableProperty_PropertyValueChanged;
+                prop.PropertyValueChanged += EditableProperty_PropertyValueChanged;
+            }
+        }
+
+        /// <summary>
+        /// Commits the value box being typed in, as leaving it does (its binding, then
+        /// TextBox_LostFocus), so Save, Save As and Ctrl+S write what is in the box. The File menu
+        /// and Ctrl+S run it first; the box keeps the focus.
+        /// </summary>
+        private void CommitFocusedValueBox()
+        {
+            if (FocusManager.GetFocusedElement(this) is TextBox box && box.DataContext is EditableProperty)
+            {
+                if (box.GetBindingExpression(TextBox.TextProperty) is { IsDirty: true } binding)
+                    binding.UpdateSource();
+                TextBox_LostFocus(box, new RoutedEventArgs());
+            }
+        }
+
+        private void FileMenu_SubmenuOpened(object sender, RoutedEventArgs e) => CommitFocusedValueBox();
+
+        private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control)
+                CommitFocusedValueBox();
         }
 
         /// <summary>

@@ -42,7 +42,8 @@ namespace DalsaLix.Models
         public EditableProperty(string key, object value, Dictionary<string, object> sourceRow = null)
         {
             _key = key;
-            _value = value;
+            // byte:N values are shown as base64, the form the save reads and the cache gives back
+            _value = value is byte[] bytes ? Convert.ToBase64String(bytes) : value;
             _sourceRow = sourceRow;
         }
 

@@ -378,9 +378,15 @@ public class ElementDataPatcher
             }
             else if (field.DataType.ToLower().StartsWith("byte:"))
             {
-                // 字节数组直接复制；从 SQLite 缓存同步回来的值是 JSON 的 base64 字符串
+                // 字节数组直接复制；编辑框显示和 SQLite 缓存同步回来的值是 base64 字符串
                 var length = int.Parse(field.DataType.Split(':')[1]);
-                var bytes = value as byte[] ?? (value is string base64 ? Convert.FromBase64String(base64) : new byte[length]);
+                var bytes = value as byte[] ?? new byte[length];
+                if (value is string base64)
+                {
+                    // 不是 base64 的文本不写入：保留底（原始字节），保存照常进行
+                    try { bytes = Convert.FromBase64String(base64); }
+                    catch (FormatException) { bytes = buffer[offset..(offset + length)]; }
+                }
 
                 var copyLength = Math.Min(bytes.Length, length);
                 Array.Copy(bytes, 0, buffer, offset, copyLength);

@@ -261,6 +261,10 @@ namespace DalsaLix.ViewModels
         [RelayCommand]
         private void PerformSearch()
         {
+            // Enter and the button search what is in the box, even before QueueSearch's 300 ms
+            // have applied it.
+            _searchDebounceTimer.Stop();
+            SearchText = _pendingSearchText;
             if (IsSearchLinearMode)
                 PerformSearchLinear();
             else
@@ -1107,6 +1111,9 @@ namespace DalsaLix.ViewModels
                 t4.Stop();
             }
 
+            // The collection is refilled in place, which raises no change of the property itself;
+            // the window hooks the new properties on this notification.
+            OnPropertyChanged(nameof(SelectedRowProperties));
             sw.Stop();
         }
 

@@ -189,17 +189,24 @@ public class DataFileTests
     }
 
     [Fact]
-    public void AByteFieldSyncedFromTheCacheAsBase64KeepsItsBytes()
+    public void AByteFieldIsEditedInItsShownFormAndTextNotInItKeepsItsBytes()
     {
         var (_, config, data) = Sample.Create();
         var tables = Open(config, data);
         new ElementDataReaderV2().LoadTableDataOnDemand(tables[0], data);
-        tables[0].Rows[0]["Flags"] = Convert.ToBase64String(new byte[] { 5, 6, 7, 8 });
+        // the value boxes of two records, as the details show them
+        var first = new EditableProperty("Flags", tables[0].Rows[0]["Flags"], tables[0].Rows[0]);
+        var second = new EditableProperty("Flags", tables[0].Rows[1]["Flags"], tables[0].Rows[1]);
+        Assert.Equal(Convert.ToBase64String(new byte[] { 1, 2, 3, 4 }), first.Value);
+        first.Value = Convert.ToBase64String(new byte[] { 5, 6, 7, 8 });
+        second.Value = "System.Byte[]";
         var patcher = new ElementDataPatcher();
-        patcher.SetDirtyRecords(new Dictionary<int, HashSet<int>> { [0] = new() { 1001 } });
+        patcher.SetDirtyRecords(new Dictionary<int, HashSet<int>> { [0] = new() { 1001, 1002 } });
         patcher.SaveData(tables, data, data);
 
-        Assert.Equal(new byte[] { 5, 6, 7, 8 }, ReadItems(config, data)[0]["Flags"]);
+        var saved = ReadItems(config, data);
+        Assert.Equal(new byte[] { 5, 6, 7, 8 }, saved[0]["Flags"]);
+        Assert.Equal(Sample.Items[1][6], saved[1]["Flags"]);
     }
 
     [Fact]
