@@ -1891,6 +1891,7 @@ namespace DalsaLix
                 if (ViewModel != null)
                 {
                     _npcShopPreviewWindow.SetTableReferences(ViewModel.Tables.ToList(), ViewModel.DataPath);
+                    _npcShopPreviewWindow.ShopPreview.SetItemCacheManager(ViewModel.ItemCacheManager);
                 }
 
                 // Disable for trial expired user (view-only mode)
@@ -2175,6 +2176,7 @@ namespace DalsaLix
                 if (ViewModel != null)
                 {
                     _npcShopTradeWindow.SetTableReferences(ViewModel.Tables.ToList(), ViewModel.DataPath);
+                    _npcShopTradeWindow.ShopTrade.SetItemCacheManager(ViewModel.ItemCacheManager);
                 }
 
                 // Disable for trial expired user (view-only mode)
@@ -2236,6 +2238,7 @@ namespace DalsaLix
                 if (ViewModel != null)
                 {
                     _itemTradeWindow.SetTableReferences(ViewModel.Tables.ToList(), ViewModel.DataPath);
+                    _itemTradeWindow.TradeControl.SetItemCacheManager(ViewModel.ItemCacheManager);
                 }
 
                 // Disable for trial expired user (view-only mode)

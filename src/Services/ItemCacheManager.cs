@@ -228,9 +228,15 @@ public class ItemCacheManager
     /// <summary>The class id field of CLASS_CONFIG (such as Class_ID); null for other tables or when it has none.</summary>
     private static string? ClassIdField(ElementTable table)
     {
-        if (table.Id != TableReferenceManager.Instance.ResolveTableId("CLASS_CONFIG")) return null;
+        if (!IsClassTable(table)) return null;
         return table.Fields.FirstOrDefault(f => f.Name.Replace("_", "").Equals("ClassId", StringComparison.OrdinalIgnoreCase))?.Name;
     }
+
+    /// <summary>
+    /// By its name: ResolveTableId("CLASS_CONFIG") answers 0 when no table has that name, and
+    /// table 0 is a real table (the equipment addons), whose entries must not become classes.
+    /// </summary>
+    private static bool IsClassTable(ElementTable table) => table.Name.Trim() == "CLASS_CONFIG" || table.TableName.Trim() == "CLASS_CONFIG";
 
     /// <summary>Null for a row without an int ID; values the row lacks are kept from the old entry.</summary>
     private static ItemCacheEntry? ToEntry(ElementTable table, Dictionary<string, object?> row, ItemCacheEntry? old)
@@ -238,7 +244,7 @@ public class ItemCacheManager
         int? id = ToInt(row.GetValueOrDefault("ID"));
         if (id == null) return null;
         int? charClassId = old?.CharClassId;
-        if (table.Id == TableReferenceManager.Instance.ResolveTableId("CLASS_CONFIG"))
+        if (IsClassTable(table))
         {
             var classField = ClassIdField(table);
             charClassId = classField == null ? id : row.ContainsKey(classField) ? ToInt(row[classField]) : charClassId;

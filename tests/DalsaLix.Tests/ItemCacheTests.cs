@@ -62,6 +62,21 @@ public class ItemCacheTests
     }
 
     [Fact]
+    public void AConfigWithoutClassConfigGivesNoClasses()
+    {
+        var (_, config, data) = Sample.Create();
+        File.WriteAllText(config, File.ReadAllText(config).Replace("1 - CLASS_CONFIG", "1 - CLASS_LIST"));
+        var tables = new ConfigParser().ParseConfig(config);
+        TableReferenceManager.Instance.RegisterTables(tables);
+        new ElementDataReaderV2().LoadData(tables, data);
+        var cache = new ItemCacheManager($"instance_{Guid.NewGuid():N}");
+        cache.LoadCache(data);
+        cache.BuildFullCache(tables, data, null);
+
+        Assert.Empty(cache.GetCharacterClasses());
+    }
+
+    [Fact]
     public void UpdateTableCacheKeepsIconIdsTheListLacks()
     {
         var (data, tables, cache, _) = LoadAndBuild();
