@@ -1237,7 +1237,8 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 }
                 
                 // The rows just written hold the bytes the save wrote (_RawData); their cached
-                // copies take them too, so a row refilled from the cache starts later saves there.
+                // copies take them too, so a row refilled from the cache starts later saves from
+                // them, not from the bytes read at load.
                 foreach (var (tableId, ids) in _dirtyRecords)
                 {
                     var savedRows = tables.FirstOrDefault(t => t.Id == tableId)?.Rows
