@@ -17,6 +17,8 @@ namespace DalsaLix
         private readonly List<ElementTable> _tables;
         private readonly string _dataPath;
         private readonly ElementDataReaderV2 _dataReader = new();
+        // The editor's cache, which holds the records' unsaved edits
+        private static VersionCacheManager? VersionCache => ((Application.Current.MainWindow as MainWindow)?.DataContext as MainViewModel)?.VersionCacheManager;
 
         public ExportImportStringsDialog(List<ElementTable> tables, string dataPath)
         {
@@ -85,8 +87,8 @@ namespace DalsaLix
 
                 if (stringFields.Count == 0) continue;
 
-                // A list-only row of an opened table is read whole from its own bytes.
-                foreach (var row in table.Rows.Select(r => _dataReader.ParseListOnlyRow(table, r) ?? r))
+                // A list-only row of an opened table is read whole, with its unsaved edits.
+                foreach (var row in table.Rows.Select(r => VersionCache?.CompleteListOnlyRow(table, r, _dataPath) ?? r))
                 {
                     // Rows without an ID cannot be matched on import, so they are never written.
                     if (!row.ContainsKey("ID")) continue;
@@ -202,8 +204,8 @@ namespace DalsaLix
 
                 if (stringFields.Count == 0) continue;
 
-                // A list-only row of an opened table is read whole from its own bytes.
-                foreach (var row in table.Rows.Select(r => _dataReader.ParseListOnlyRow(table, r) ?? r))
+                // A list-only row of an opened table is read whole, with its unsaved edits.
+                foreach (var row in table.Rows.Select(r => VersionCache?.CompleteListOnlyRow(table, r, _dataPath) ?? r))
                 {
                     if (!row.ContainsKey("ID")) continue;
                     var recordId = row["ID"];
@@ -373,9 +375,10 @@ namespace DalsaLix
                     errors++;
                     continue;
                 }
-                // A list-only row takes its other fields from its own bytes, so its text fields
-                // can be matched and the cache gets the whole record.
-                if (_dataReader.ParseListOnlyRow(table, row) is { } fullRow)
+                // A list-only row takes its other fields from the cache, where unsaved edits are,
+                // or its own bytes, so its text fields can be matched and the cache gets the whole
+                // record.
+                if (versionCacheManager?.CompleteListOnlyRow(table, row, _dataPath) is { } fullRow)
                     foreach (var kvp in fullRow) row[kvp.Key] = kvp.Value;
 
                 if (row.ContainsKey(entry.FieldName))

@@ -861,6 +861,10 @@ namespace DalsaLix
                     if (row == ViewModel.SelectedRow)
                         continue; // Skip the primary record (already updated)
                         
+                    // A list-only row is completed first, as a dialog's change does, so it holds
+                    // the field.
+                    if (ViewModel.SelectedTable != null && ViewModel.VersionCacheManager.CompleteListOnlyRow(ViewModel.SelectedTable, row, ViewModel.DataPath) is { } fullRow)
+                        foreach (var kvp in fullRow) row[kvp.Key] = kvp.Value;
                     if (row.ContainsKey(propertyName))
                     {
                         var convertedValue = ConvertValueToFieldType(newValue, field);

@@ -398,6 +398,19 @@ CREATE INDEX IF NOT EXISTS idx_records_table ON records(table_id);";
         }
 
         /// <summary>
+        /// The whole record of a list-only row, as the details pane loads it: the cached copy
+        /// first, which holds the unsaved edits, else the row's own bytes, with the values the row
+        /// holds laid over either; null for any other row.
+        /// </summary>
+        public Dictionary<string, object?>? CompleteListOnlyRow(ElementTable table, Dictionary<string, object?> row, string dataPath)
+        {
+            if (_dataReader.ParseListOnlyRow(table, row) is not { } full) return null;
+            if (full.GetValueOrDefault("ID") is { } id && LoadSingleRecordFromCache(table, ConvertToRecordId(id), dataPath) is { } cached)
+                foreach (var kvp in cached.Where(c => !row.ContainsKey(c.Key))) full[kvp.Key] = kvp.Value;
+            return full;
+        }
+
+        /// <summary>
         /// Converts JsonElement values back to proper C# types
         /// </summary>
         private Dictionary<string, object> ConvertJsonElements(Dictionary<string, object> row)

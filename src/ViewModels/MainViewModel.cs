@@ -665,9 +665,9 @@ namespace DalsaLix.ViewModels
             if (string.IsNullOrEmpty(DataPath) || !row.TryGetValue("ID", out var idObj) || idObj == null)
                 return;
 
-            // A list-only row takes its other fields from its own bytes, so the cache holds the
-            // whole record.
-            if (_dataReader.ParseListOnlyRow(table, row) is { } fullRow)
+            // A list-only row takes its other fields from the cache, where unsaved edits are, or
+            // its own bytes, so the cache holds the whole record.
+            if (_versionCacheManager.CompleteListOnlyRow(table, row, DataPath) is { } fullRow)
                 foreach (var kvp in fullRow) row[kvp.Key] = kvp.Value;
             _versionCacheManager.MarkRecordDirty(table.Id, ConvertToRecordId(idObj));
             _versionCacheManager.UpdateRecordInCache(table, row, DataPath);

@@ -176,6 +176,31 @@ public class DataFileTests
     }
 
     [Fact]
+    public void ADialogsChangeToALeftRowKeepsItsUnsavedEdit()
+    {
+        var (_, config, data, tables) = OpenItemList();
+        var items = tables[0];
+        var cache = new VersionCacheManager(new ElementDataReaderV2(), "cache", $"instance_{Guid.NewGuid():N}");
+        var row = items.Rows[0];
+        var listData = new Dictionary<string, object?>(row);
+        // selected, edited and left: cut back to its list data
+        Refill(row, new ElementDataReaderV2().LoadRecordFullData(items, 0, data)!);
+        row["Price"] = 95;
+        cache.MarkRecordDirty(0, 1001);
+        cache.UpdateRecordInCache(items, row, data);
+        Refill(row, listData);
+        // as MainViewModel.MarkRecordChanged does for Find and Replace
+        row["Name"] = "Hound Fang";
+        Refill(row, cache.CompleteListOnlyRow(items, row, data)!);
+        cache.UpdateRecordInCache(items, row, data);
+        Assert.True(cache.SaveDirtyRecordsToDataFile(data, tables));
+
+        var saved = ReadItems(config, data)[0];
+        Assert.Equal("Hound Fang", saved["Name"]);
+        Assert.Equal(95, saved["Price"]);
+    }
+
+    [Fact]
     public void AListOnlyRowIsReadWholeFromItsOwnBytes()
     {
         var items = OpenItemList().Tables[0];
