@@ -897,7 +897,7 @@ namespace DalsaLix
                 // at the copy.
                 if (ViewModel.SelectedRows.Count > 1)
                 {
-                    foreach (var row in ViewModel.SelectedRows)
+                    foreach (var row in ViewModel.SelectedRows.ToList())
                     {
                         RefreshRecordInList(row);
                     }
@@ -1013,9 +1013,9 @@ namespace DalsaLix
                 var updatedRow = new Dictionary<string, object?>(row);
                 // The row is copied into a new dictionary and put back at the same index. The
                 // replace notification makes the list redraw the entry, which a change inside the
-                // same dictionary would not do. From here on, CurrentRows and SelectedRow refer to
-                // the copy, not the old instance.
-                ViewModel.CurrentRows[rowIndex] = updatedRow;
+                // same dictionary would not do. From here on, the table's rows, the view model's
+                // rows, CurrentRows and SelectedRow refer to the copy, not the old instance.
+                ViewModel.ReplaceRow(row, updatedRow);
                 Debug.WriteLine($"Row refreshed at index {rowIndex}");
 
                 // Update SelectedRow as well

@@ -1269,7 +1269,12 @@ namespace DalsaLix.ViewModels
             // The row is removed from all three collections on its own, since each holds its own
             // reference list.
             if (SelectedTable.Rows.Contains(rowToRemove))
+            {
                 SelectedTable.Rows.Remove(rowToRemove);
+                // Rows after it shift up, so the save rewrites the table even when a clone or
+                // import has brought the row count back to where it was.
+                SelectedTable.HasStructureChange = true;
+            }
             
             if (_allRows.Contains(rowToRemove))
                 _allRows.Remove(rowToRemove);
@@ -1287,6 +1292,20 @@ namespace DalsaLix.ViewModels
 
             HasUnsavedChanges = true;
             SelectedRow = null;
+        }
+
+        /// <summary>
+        /// Puts a row's refreshed copy where the old instance stood in the table's rows, _allRows
+        /// and CurrentRows, so delete, move, clone and save act on the instance the list shows.
+        /// </summary>
+        public void ReplaceRow(Dictionary<string, object?> oldRow, Dictionary<string, object?> newRow)
+        {
+            int index = SelectedTable?.Rows.IndexOf(oldRow) ?? -1;
+            if (index >= 0) SelectedTable!.Rows[index] = newRow;
+            index = _allRows.IndexOf(oldRow);
+            if (index >= 0) _allRows[index] = newRow;
+            index = CurrentRows.IndexOf(oldRow);
+            if (index >= 0) CurrentRows[index] = newRow;
         }
 
         [RelayCommand]
