@@ -94,8 +94,8 @@ namespace DalsaLix.Models
         }
 
         /// <summary>
-        /// Byte fields fall into the default branch and are written as an Int32; the copy is capped
-        /// by GetByteSize, so a 4-byte int never overruns a shorter field.
+        /// Byte fields take the hex text that ParseValue gives (or a byte array); other unknown
+        /// types are written as an Int32. The copy is capped by GetByteSize.
         /// </summary>
         public void WriteValue(byte[] data, int offset, object value)
         {
@@ -120,7 +120,11 @@ namespace DalsaLix.Models
                 default:
                     if (dataTypeLower.StartsWith("wstring:"))
                     {
-                        converted = EncodeWString(value.ToString() ?? "", int.Parse(dataTypeLower.Split(':')[1]));
+                        converted = EncodeWString(value?.ToString() ?? "", int.Parse(dataTypeLower.Split(':')[1]));
+                    }
+                    else if (dataTypeLower.StartsWith("byte:"))
+                    {
+                        converted = value as byte[] ?? Convert.FromHexString(value.ToString()!.Replace("-", ""));
                     }
                     else
                     {

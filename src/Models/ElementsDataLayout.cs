@@ -19,7 +19,7 @@ namespace DalsaLix.Models
         public static ElementsDataLayout Default { get; } = new()
         {
             PaddingBeforeLastTableBytes = 104,
-            Md5CheckpointAfterTableIds = new List<int> { 12, 35, 61, 102 },
+            Md5CheckpointAfterTableIds = new List<int> { 12 },
             MetadataBlockAfterTableIds = new List<int> { 22, 55 }
         };
     }

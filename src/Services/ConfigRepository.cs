@@ -155,19 +155,21 @@ public class ConfigRepository
         {
             if (_cleanedStale) return;
             _cleanedStale = true;
-        }
 
-        try
-        {
-            if (Directory.Exists(ConfigCacheRoot))
+            // Under the lock, so a download that starts meanwhile creates its folder only after
+            // the cleanup.
+            try
             {
-                foreach (var dir in Directory.GetDirectories(ConfigCacheRoot))
+                if (Directory.Exists(ConfigCacheRoot))
                 {
-                    try { Directory.Delete(dir, true); }
-                    catch { }
+                    foreach (var dir in Directory.GetDirectories(ConfigCacheRoot))
+                    {
+                        try { Directory.Delete(dir, true); }
+                        catch { }
+                    }
                 }
             }
+            catch { }
         }
-        catch { }
     }
 }

@@ -257,7 +257,7 @@ public class ElementDataReaderV2
 
             foreach (var fieldName in fieldNames)
             {
-                if (fieldOffsets.ContainsKey(fieldName))
+                if (fieldOffsets.ContainsKey(fieldName) && fieldOffsets[fieldName] + fieldSizes[fieldName] <= rowData.Length)
                 {
                     int offset = fieldOffsets[fieldName];
                     string dataType = fieldTypes[fieldName];
@@ -286,7 +286,8 @@ public class ElementDataReaderV2
                 }
                 else
                 {
-                    // A requested name that is not in the config is stored as null.
+                    // A requested name that is not in the config, or that lies past the end of a
+                    // row shorter than the config, is stored as null.
                     row[fieldName] = null;
                 }
             }
@@ -831,9 +832,10 @@ public class ElementDataReaderV2
     /// </summary>
     public void SaveData(List<ElementTable> tables, string dataPath, int fileVersion = 0x100000A2, int fileTimestamp = 0x591038B1, string? sourcePath = null)
     {
-        // FileMode.Create truncates any existing file. When dataPath and sourcePath name the same
-        // file, the source block is read after truncation.
-        using var fileStream = new FileStream(dataPath, FileMode.Create, FileAccess.Write);
+        // When dataPath and sourcePath name the same file, the new file is written beside it and
+        // moved over it at the end, so rows and the last block are read from the untouched source.
+        bool overSource = !string.IsNullOrEmpty(sourcePath) && Path.GetFullPath(sourcePath) == Path.GetFullPath(dataPath);
+        using var fileStream = new FileStream(overSource ? dataPath + ".tmp" : dataPath, FileMode.Create, FileAccess.Write);
         using var writer = new BinaryWriter(fileStream);
 
         writer.Write(fileVersion);
@@ -895,7 +897,9 @@ public class ElementDataReaderV2
             }
             else
             {
-                // 正常表保存
+                // 正常表保存（未按需加载的表先从源文件读入行）
+                if (!table.IsDataLoaded && !string.IsNullOrEmpty(sourcePath))
+                    LoadTableDataOnDemand(table, sourcePath);
                 SaveTableData(table, writer);
             }
 
@@ -931,6 +935,9 @@ public class ElementDataReaderV2
         }
 
         System.Diagnostics.Debug.WriteLine($"Save complete. File size: {fileStream.Position} bytes");
+        writer.Dispose();
+        if (overSource)
+            File.Move(dataPath + ".tmp", dataPath, true);
     }
 
     private void SaveTableData(ElementTable table, BinaryWriter writer)
@@ -947,8 +954,8 @@ public class ElementDataReaderV2
         // 写入每行数据
         foreach (var row in table.Rows)
         {
-            // 创建完整大小的行并序列化
-            byte[] rowBytes = SerializeRowToBytes(table, row, typeSize);
+            // 创建完整大小的行并序列化（列表行先由自身字节补全）
+            byte[] rowBytes = SerializeRowToBytes(table, ParseListOnlyRow(table, row) ?? row, typeSize);
             writer.Write(rowBytes);
         }
     }
@@ -958,6 +965,12 @@ public class ElementDataReaderV2
         // 创建字节数组，大小等于 typeSize
         byte[] rowBytes = new byte[typeSize];
         int offset = 0;
+        // 行的原始字节作底：配置字段之后未解析的字节保持原值
+        if (row.GetValueOrDefault("_RawData") is string rawHex)
+        {
+            byte[] original = Convert.FromHexString(rawHex.Replace(" ", ""));
+            Array.Copy(original, rowBytes, Math.Min(original.Length, typeSize));
+        }
 
         // 序列化各个字段（只序列化配置中定义的字段）
         foreach (var field in table.Fields)

@@ -13,15 +13,13 @@ namespace DalsaLix.Services
     public static class EncryptionHelper
     {
         // Lazy initialization để đảm bảo key được sinh khi dùng lần đầu
-        private static readonly Lazy<byte[]> _key = new(() => DeriveKey());
         /// <summary>
-        /// Key and IV are derived once per process and reused for every call, so the same plaintext
-        /// always gives the same Base64 output on a given machine.
+        /// The key is derived once per process. Each Encrypt draws a fresh random IV and stores it
+        /// before the ciphertext, so equal plaintexts give different Base64 output.
         /// </summary>
-        private static readonly Lazy<byte[]> _iv = new(() => DeriveIV());
+        private static readonly Lazy<byte[]> _key = new(() => DeriveKey());
 
         private static byte[] Key => _key.Value;
-        private static byte[] IV => _iv.Value;
 
         /// <summary>
         /// Tạo key từ hardware identifiers (CPU ID, Motherboard Serial, Machine Name)
@@ -52,37 +50,6 @@ namespace DalsaLix.Services
                 using var sha = SHA256.Create();
                 // SHA-256 yields 32 bytes, so the fallback still fits an AES-256 key.
                 return sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName));
-            }
-        }
-
-        /// <summary>
-        /// Tạo IV từ machine fingerprint
-        /// </summary>
-        private static byte[] DeriveIV()
-        {
-            // Same structure as DeriveKey, but with its own salt and iteration count, so the IV
-            // bytes differ from the key bytes.
-            try
-            {
-                string fingerprint = GetMachineFingerprint();
-                
-                // Derive IV using PBKDF2 with different salt
-                using var pbkdf2 = new Rfc2898DeriveBytes(
-                    password: fingerprint,
-                    salt: Encoding.UTF8.GetBytes("DalsaLix.IV.2025"),
-                    iterations: 5000,
-                    hashAlgorithm: HashAlgorithmName.SHA256);
-                
-                // An AES IV must equal the 16-byte block size.
-                return pbkdf2.GetBytes(16); // 128 bits for AES IV
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Debug.WriteLine($"[Encryption] Error deriving IV: {ex.Message}");
-                // Fallback IV
-                using var md5 = MD5.Create();
-                // MD5 yields exactly 16 bytes, which is the length the IV needs.
-                return md5.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName));
             }
         }
 
@@ -155,19 +122,20 @@ namespace DalsaLix.Services
                 using var aes = Aes.Create();
                 aes.KeySize = 256;
                 aes.Key = Key;
-                aes.IV = IV;
+                aes.GenerateIV();
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
                 using var encryptor = aes.CreateEncryptor();
                 using var ms = new MemoryStream();
+                ms.Write(aes.IV, 0, aes.IV.Length);
                 using var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
                 
                 byte[] bytes = Encoding.UTF8.GetBytes(plainText);
                 cs.Write(bytes, 0, bytes.Length);
                 // FlushFinalBlock writes the PKCS7-padded last block and must run before
-                // ms.ToArray(). For example, 5 UTF-8 bytes pad to 16 and encode to 24 Base64
-                // characters.
+                // ms.ToArray(). For example, 5 UTF-8 bytes pad to 16 and, after the 16-byte IV,
+                // encode to 44 Base64 characters.
                 cs.FlushFinalBlock();
 
                 return Convert.ToBase64String(ms.ToArray());
@@ -195,14 +163,15 @@ namespace DalsaLix.Services
                 using var aes = Aes.Create();
                 aes.KeySize = 256;
                 aes.Key = Key;
-                aes.IV = IV;
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
-                using var decryptor = aes.CreateDecryptor();
                 byte[] cipherBytes = Convert.FromBase64String(encryptedText);
+                // The first block is the IV that Encrypt drew.
+                aes.IV = cipherBytes[..16];
+                using var decryptor = aes.CreateDecryptor();
                 
-                using var ms = new MemoryStream(cipherBytes);
+                using var ms = new MemoryStream(cipherBytes, 16, cipherBytes.Length - 16);
                 using var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
                 // StreamReader defaults to UTF-8, matching the UTF8.GetBytes used in Encrypt.
                 using var reader = new StreamReader(cs);

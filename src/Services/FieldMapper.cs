@@ -70,11 +70,10 @@ namespace DalsaLix.Services
                     {
                         foreach (var pattern in section.Value.EnumerateObject())
                         {
-                            if (pattern.Value.ValueKind == JsonValueKind.Object)
+                            // A pattern without "template" is skipped.
+                            if (pattern.Value.ValueKind == JsonValueKind.Object && pattern.Value.TryGetProperty("template", out var templateProp))
                             {
-                                // A pattern without "template" makes GetProperty throw. The outer
-                                // catch then stops loading all later sections.
-                                var template = pattern.Value.GetProperty("template").GetString() ?? string.Empty;
+                                var template = templateProp.GetString() ?? string.Empty;
                                 var indices = 1; // default
 
                                 if (pattern.Value.TryGetProperty("indices", out var indicesProp))
@@ -97,9 +96,8 @@ namespace DalsaLix.Services
                     {
                         foreach (var kv in section.Value.EnumerateObject())
                         {
-                            // A JSON null falls back to the key itself. A number or object throws
-                            // and stops the load.
-                            _flatMappings[kv.Name] = kv.Value.GetString() ?? kv.Name;
+                            // A JSON null, number or object falls back to the key itself.
+                            _flatMappings[kv.Name] = kv.Value.ValueKind == JsonValueKind.String ? kv.Value.GetString()! : kv.Name;
                         }
                     }
                     // Handle root-level simple string mappings (e.g., "ID": "ID", "Name": "Tên")

@@ -49,8 +49,10 @@ namespace DalsaLix.Services
 
                     if (existingLock != null)
                     {
-                        // Kiểm tra process có còn chạy không
-                        bool isProcessAlive = IsProcessRunning(existingLock.ProcessId);
+                        // Kiểm tra process có còn chạy không. The PID can be checked only on this
+                        // machine, so a lock written on another machine counts as alive.
+                        bool isProcessAlive = !string.Equals(existingLock.MachineName, Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+                            || IsProcessRunning(existingLock.ProcessId);
 
                         if (isProcessAlive)
                         {
@@ -79,7 +81,10 @@ namespace DalsaLix.Services
                 };
 
                 var lockJson = JsonSerializer.Serialize(lockInfo, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(lockFilePath, lockJson);
+                // CreateNew fails when another instance has written the lock file since the check
+                // above, so only one of them owns it.
+                using (var lockWriter = new StreamWriter(new FileStream(lockFilePath, FileMode.CreateNew, FileAccess.Write)))
+                    lockWriter.Write(lockJson);
 
                 // Paths are recorded only after the write succeeds, so a failed write leaves no
                 // lock tracked.
@@ -153,7 +158,7 @@ namespace DalsaLix.Services
             {
                 // GetProcessById throws when no process has the id, and that is read as dead. A
                 // reused id held by another process reads as alive.
-                var process = System.Diagnostics.Process.GetProcessById(processId);
+                using var process = System.Diagnostics.Process.GetProcessById(processId);
                 return !process.HasExited;
             }
             catch

@@ -313,7 +313,8 @@ namespace DalsaLix.Services
                     return "unknown";
 
                 var versionDirs = Directory.GetDirectories(cacheRoot, "v*");
-                foreach (var dir in versionDirs.OrderByDescending(d => Path.GetFileName(d)))
+                // Newest by number, so "v10" comes before "v9".
+                foreach (var dir in versionDirs.OrderByDescending(d => int.TryParse(Path.GetFileName(d)[1..], out var n) ? n : -1))
                 {
                     var name = Path.GetFileName(dir);
                     if (!string.IsNullOrEmpty(name) && name.Length > 1 && char.IsDigit(name[1]))

@@ -623,10 +623,9 @@ ON CONFLICT(table_id, item_id) DO UPDATE SET
                 return "unknown";
             }
 
-            // Folder names are sorted as strings, not numbers, so "v9" comes before "v10" and is
-            // chosen.
+            // Folder names are sorted by their number, so "v10" comes before "v9" and is chosen.
             var bestMatch = Directory.GetDirectories(cacheRoot, "v*")
-                .OrderByDescending(Path.GetFileName)
+                .OrderByDescending(d => int.TryParse(Path.GetFileName(d)[1..], out var n) ? n : -1)
                 .FirstOrDefault(d =>
                 {
                     var name = Path.GetFileName(d);

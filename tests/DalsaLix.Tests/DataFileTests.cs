@@ -112,6 +112,44 @@ public class DataFileTests
     }
 
     [Fact]
+    public void ARowShorterThanTheConfigListsWithItsLaterFieldsEmpty()
+    {
+        var (_, config, data) = Sample.Create();
+        var tables = Open(config, data);
+        tables[0].Fields.Add(new ElementField { Name = "Extra", DataType = "int32" });
+        new ElementDataReaderV2().LoadTableFieldsSelectively(tables[0], data, new() { "ID", "Extra" });
+        Assert.Equal(1001, tables[0].Rows[0]["ID"]);
+        Assert.Null(tables[0].Rows[0]["Extra"]);
+    }
+
+    [Fact]
+    public void TheReaderSavesAListedFileOverItselfUnchanged()
+    {
+        var (_, config, data) = Sample.Create();
+        var original = File.ReadAllBytes(data);
+        var tables = new ConfigParser().ParseConfig(config);
+        // a config one field short of the file's rows: the file keeps the unparsed bytes
+        tables[0].Fields.RemoveAt(6);
+        var reader = new ElementDataReaderV2();
+        reader.LoadData(tables, data);
+        reader.LoadTableFieldsSelectively(tables[0], data, ListFields);
+
+        reader.SaveData(tables, data, 0x10000000 | Sample.Version, 0x5A000000, data);
+
+        Assert.Equal(original, File.ReadAllBytes(data));
+    }
+
+    [Fact]
+    public void AByteFieldIsWrittenBackFromItsParsedText()
+    {
+        var field = new ElementField { Name = "Flags", DataType = "byte:4" };
+        var row = new byte[] { 1, 2, 0xAB, 4 };
+        var copy = new byte[4];
+        field.WriteValue(copy, 0, field.ParseValue(row, 0));
+        Assert.Equal(row, copy);
+    }
+
+    [Fact]
     public void AddingARowToATableTheSearchLoadedKeepsTheOtherRowsWhole()
     {
         var (_, config, data, tables) = OpenItemList();

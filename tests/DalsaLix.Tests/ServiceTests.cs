@@ -1,0 +1,30 @@
+using System.Text.Json;
+using DalsaLix.Services;
+
+namespace DalsaLix.Tests;
+
+/// <summary>The data file's lock and the machine-bound encryption.</summary>
+public class ServiceTests
+{
+    [Fact]
+    public void ALockTakenOnAnotherMachineIsKept()
+    {
+        var data = Sample.Create().Data;
+        var foreign = new FileLockManager.LockInfo { ProcessId = int.MaxValue, MachineName = Environment.MachineName + "-OTHER" };
+        File.WriteAllText(data + ".lock", JsonSerializer.Serialize(foreign));
+        Assert.False(new FileLockManager().TryAcquireLock(data, "instance_test"));
+
+        File.WriteAllText(data + ".lock", JsonSerializer.Serialize(new FileLockManager.LockInfo { ProcessId = int.MaxValue, MachineName = Environment.MachineName }));
+        Assert.True(new FileLockManager().TryAcquireLock(data, "instance_test"));
+    }
+
+    [Fact]
+    public void EqualValuesEncryptDifferentlyAndDecryptAlike()
+    {
+        var first = EncryptionHelper.Encrypt("same secret");
+        var second = EncryptionHelper.Encrypt("same secret");
+        Assert.NotEqual(first, second);
+        Assert.Equal("same secret", EncryptionHelper.Decrypt(first));
+        Assert.Equal("same secret", EncryptionHelper.Decrypt(second));
+    }
+}
