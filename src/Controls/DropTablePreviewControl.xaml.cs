@@ -1176,17 +1176,19 @@ namespace DalsaLix.Controls
                         _editableProperties.TryGetValue(change.Key, out var prop))
                     {
                         var oldPropValue = prop.Value;
-                        Debug.WriteLine($"[DropTable] EditableProperty {change.Key}: {oldPropValue} -> {change.Value}");
+                        // The row's value, as NormalizeRates may have scaled it
+                        var newValue = _rowData.TryGetValue(change.Key, out var rowValue) ? rowValue : change.Value;
+                        Debug.WriteLine($"[DropTable] EditableProperty {change.Key}: {oldPropValue} -> {newValue}");
                         
                         // Force reset to ensure OnPropertyChanged is triggered
-                        if (oldPropValue?.Equals(change.Value) == true)
+                        if (oldPropValue?.Equals(newValue) == true)
                         {
                             prop.Value = null;
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => { }, 
                                 System.Windows.Threading.DispatcherPriority.Render);
                         }
                         
-                        prop.Value = change.Value;
+                        prop.Value = newValue;
                     }
                 }
 

@@ -46,13 +46,14 @@ namespace DalsaLix.Controls
         }
 
         /// <summary>
-        /// A null row resets the grid and header but keeps the previous _currentGiftData and
-        /// extended fields, so later edits still target the old record.
+        /// A null row resets the grid and header and drops the previous record, so slot clicks and
+        /// Apply no longer edit it; the extended fields keep their text.
         /// </summary>
         public void LoadGiftBagData(Dictionary<string, object?>? rowData)
         {
             if (rowData == null)
             {
+                _currentGiftData = null;
                 GenerateEmptySlots();
                 return;
             }
@@ -544,15 +545,15 @@ namespace DalsaLix.Controls
             cancelButton.Click += (s, e) => dialog.Close();
             saveButton.Click += (s, e) =>
             {
-                // Parse Time Limit
-                long timeLimitSecs = 0;
+                // Parse Time Limit; text that parses as neither form keeps the record's value
+                long.TryParse(currentTimeLimitSeconds, out long timeLimitSecs);
                 string input = txtTime.Text.Trim();
                 try
                 {
                     // Accepts either "d h:m:s" or a plain number of seconds. For example, "1
                     // 01:01:01" gives 86400 + 3600 + 60 + 1 = 90061. Text matching neither form
-                    // leaves 0. An out-of-range part makes int.Parse or TimeSpan throw, and the
-                    // empty catch then keeps whatever value was set before the throw.
+                    // keeps the current value. An out-of-range part makes int.Parse or TimeSpan
+                    // throw, and the empty catch then keeps the current value too.
                     var regex = System.Text.RegularExpressions.Regex.Match(input, @"^(\d+)\s+(\d{1,2}):(\d{1,2}):(\d{1,2})$");
                     if (regex.Success)
                     {
@@ -569,10 +570,10 @@ namespace DalsaLix.Controls
                 }
                 catch { }
 
-                // Item_Count is raised by one only when an empty slot ("" or "0") gets a
-                // non-empty, non-"0" id. A slot that is cleared or refilled leaves the count
-                // unchanged. The count is written only if the record already has an Item_Count
-                // field.
+                // Item_Count is raised by one when an empty slot ("" or "0") gets a non-empty,
+                // non-"0" id, and lowered by one when a filled slot is cleared. A refilled slot
+                // leaves the count unchanged. The count is written only if the record already has
+                // an Item_Count field.
                 bool wasEmpty = string.IsNullOrEmpty(currentId) || currentId == "0";
                 bool isNowFilled = !string.IsNullOrEmpty(txtId.Text) && txtId.Text != "0";
 
@@ -586,7 +587,7 @@ namespace DalsaLix.Controls
                     { timeLimitField, timeLimitSecs.ToString() }
                 };
 
-                if (wasEmpty && isNowFilled)
+                if (wasEmpty != isNowFilled)
                 {
                     // _currentGiftData is non-null here because ShowQuickEditDialog returns before
                     // building the dialog when it is null.
@@ -595,7 +596,7 @@ namespace DalsaLix.Controls
                         int currentCount = 0;
                         if (int.TryParse(_currentGiftData["Item_Count"]?.ToString(), out int parsedCount))
                             currentCount = parsedCount;
-                        updatedProperties["Item_Count"] = (currentCount + 1).ToString();
+                        updatedProperties["Item_Count"] = (currentCount + (isNowFilled ? 1 : -1)).ToString();
                     }
                 }
 

@@ -1329,8 +1329,8 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
         private void ItemTradeSlot_PreviewMouseMove(object sender, MouseEventArgs e)
         {
             // The drag starts only after the pointer moves past the system drag threshold from the
-            // point recorded on Shift+right-click.
-            if (e.RightButton == MouseButtonState.Pressed && 
+            // point recorded on Shift+right-click, so Shift must be held as it was there.
+            if (e.RightButton == MouseButtonState.Pressed && Keyboard.Modifiers == ModifierKeys.Shift &&
                 sender is Border border)
             {
                 Point pos = e.GetPosition(null);
@@ -1494,6 +1494,14 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
 
             if (sender is not Border border || border.Tag is not int itemId || itemId <= 0)
                 return;
+
+            // The clicked slot's own key, so a repeated item focuses the slot that was clicked
+            var (slotTab, slotNumber) = FindSlotInfoForBorder(border);
+            if (slotTab >= 0 && slotNumber > 0)
+            {
+                ColumnFocusRequested?.Invoke(this, $"Item_ID_{slotTab + 1}_{slotNumber}");
+                return;
+            }
 
             // Find which Item_ID_P_S key matches this itemId
             for (int page = 1; page <= TABS_COUNT; page++)

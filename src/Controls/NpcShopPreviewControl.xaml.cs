@@ -439,8 +439,7 @@ public partial class NpcShopPreviewControl : UserControl
                 // All data moves happen before the reload. The reload then rebuilds buttons from
                 // titles, so the emptied last page disappears.
                 ShiftTabsLeft(pageIndex);
-                // Indices shift after a delete, so the stored index is reset. LoadShopData selects
-                // the first visible tab regardless.
+                // Indices shift after a delete, so the stored index is reset to the first tab.
                 _currentTabIndex = 0; // Reset view to first tab
                 LoadShopData(_currentShopData);
    
@@ -1122,6 +1121,8 @@ public partial class NpcShopPreviewControl : UserControl
     {
         if (rowData == null) return;
 
+        // A reload of the same row (after a tab move or add) keeps the chosen tab.
+        bool sameRow = ReferenceEquals(rowData, _currentShopData);
         // The caller's dictionary is kept by reference and mutated by every edit here, so the
         // caller's copy sees the same changes.
         _currentShopData = rowData;
@@ -1251,13 +1252,14 @@ public partial class NpcShopPreviewControl : UserControl
             TabPanel.Children.Add(addTabBtn);
         }
 
-        // Select first visible tab
-        if (firstVisibleTab >= 0)
+        // Select the chosen tab on a reload of the same row, else the first visible tab
+        int tabToSelect = sameRow && _buttonToPageIndex.ContainsValue(_currentTabIndex) ? _currentTabIndex : firstVisibleTab;
+        if (tabToSelect >= 0)
         {
-            SelectTab(firstVisibleTab);
-            // Explicitly trigger icon loading for the first tab now that it's visible
+            SelectTab(tabToSelect);
+            // Explicitly trigger icon loading for the selected tab now that it's visible
             Dispatcher.BeginInvoke(new Action(() => {
-                LoadImagesForTab(firstVisibleTab);
+                LoadImagesForTab(tabToSelect);
             }), System.Windows.Threading.DispatcherPriority.Loaded);
         }
     }
@@ -1550,8 +1552,8 @@ public partial class NpcShopPreviewControl : UserControl
         int slotIndex = grid.Children.IndexOf(containerBorder);
         if (slotIndex < 0 || slotIndex >= ITEMS_PER_TAB) return;
 
-        // Build the column name for this slot
-        string columnName = $"Page_{_currentTabIndex + 1}_ID_Goods_{slotIndex + 1}";
+        // Build the column name for this slot, in the naming form the row uses
+        string columnName = FindColumnNameForSlot(containerBorder)!;
 
         // Show search dialog
         string currentName = "";

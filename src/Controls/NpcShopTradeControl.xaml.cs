@@ -1578,9 +1578,9 @@ namespace DalsaLix.Controls
 
         private void TradeSlot_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            // A drag starts only while the right button is held and the pointer has moved past the
-            // system drag distance from the recorded start.
-            if (e.RightButton == MouseButtonState.Pressed && 
+            // A drag starts only while Shift and the right button are held, as when the start was
+            // recorded, and the pointer has moved past the system drag distance from it.
+            if (e.RightButton == MouseButtonState.Pressed && Keyboard.Modifiers == ModifierKeys.Shift &&
                 sender is Border border)
             {
                 Point point = e.GetPosition(null);
@@ -1861,7 +1861,7 @@ namespace DalsaLix.Controls
             var stackPanel = new StackPanel();
             
             // Field prefix for this slot
-            string fieldPrefix = $"Page_{_currentTabIndex + 1}_Goods_{slotIndex + 1}_";
+            string fieldPrefix = GetTradeGroupFields(_currentTabIndex, slotIndex + 1).dataPrefix;
             
             // Editable fields (each helper adds its label and box to the panel)
             var (idBox, idNameLabel) = CreateQuickEditTextBoxWithLookupWithName("Item ID:", "ID_Goods");

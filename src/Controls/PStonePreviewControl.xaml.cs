@@ -194,7 +194,8 @@ namespace DalsaLix.Controls
         {
             if (isScale)
             {
-                double pct = value * 100.0;
+                // Rounded so floating noise (21.000000000000004) does not show
+                double pct = Math.Round(value * 100.0, 4);
                 // A plus sign is added for zero and positive values; negative values already carry
                 // their minus sign.
                 return pct >= 0 ? $"+{pct:G}%" : $"{pct:G}%";

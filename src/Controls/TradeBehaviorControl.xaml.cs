@@ -119,17 +119,25 @@ namespace DalsaLix.Controls
 
         private void UpdateCheckboxes()
         {
+            // Changing IsChecked fires handlers that rewrite _currentValue, so the value to show
+            // is taken once.
+            int value = _currentValue;
             foreach (var item in _flagItems)
             {
                 // Changing IsChecked here goes through the TwoWay binding and fires the Checked or
                 // Unchecked handlers, which rebuild the value from the known flags; bits with no
                 // flag entry can be dropped.
-                item.IsChecked = (_currentValue & item.Value) != 0;
+                item.IsChecked = (value & item.Value) != 0;
             }
         }
 
         private void ConfigButton_Click(object sender, RoutedEventArgs e)
         {
+            // The flags start from the value in the box, typed or loaded; syncing them reports
+            // nothing.
+            _isInitializing = true;
+            UpdateCheckboxes();
+            _isInitializing = false;
             FlagsPopup.IsOpen = true;
         }
 
@@ -181,6 +189,8 @@ namespace DalsaLix.Controls
             // good number.
             if (!_isInitializing && int.TryParse(ValueTextBox.Text, out int value))
             {
+                _currentValue = value;
+                UpdateDescription();
                 ValueChanged?.Invoke(this, value);
             }
         }

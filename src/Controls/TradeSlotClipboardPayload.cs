@@ -21,9 +21,10 @@ namespace DalsaLix.Controls
             // Only the last two or three underscore-separated numeric parts are rewritten;
             // everything before them is kept as the prefix.
             string[] parts = key.Split('_');
-            // The two-number form is tested first, so a key ending in three numbers matches it and
-            // has only its last two replaced, with the third-from-last kept in the prefix.
+            // The two-number form takes only keys whose third-from-last part is not a number; a key
+            // ending in three numbers is tab, slot and suffix.
             if (parts.Length >= 4 &&
+                !int.TryParse(parts[parts.Length - 3], out _) &&
                 int.TryParse(parts[parts.Length - 2], out _) &&
                 int.TryParse(parts[parts.Length - 1], out _))
             {

@@ -1,9 +1,10 @@
 using System.Text.Json;
+using DalsaLix.Controls;
 using DalsaLix.Services;
 
 namespace DalsaLix.Tests;
 
-/// <summary>The data file's lock and the machine-bound encryption.</summary>
+/// <summary>The data file's lock, the machine-bound encryption and a pasted trade slot's keys.</summary>
 public class ServiceTests
 {
     [Fact]
@@ -26,5 +27,12 @@ public class ServiceTests
         Assert.NotEqual(first, second);
         Assert.Equal("same secret", EncryptionHelper.Decrypt(first));
         Assert.Equal("same secret", EncryptionHelper.Decrypt(second));
+    }
+
+    [Fact]
+    public void APastedTradeSlotKeepsEachKeysForm()
+    {
+        Assert.Equal("Item_ID_2_5", TradeSlotClipboardPayload.Rebase221KeyToSlot("Item_ID_1_3", 2, 5));
+        Assert.Equal("Required_Item_2_5_3", TradeSlotClipboardPayload.Rebase221KeyToSlot("Required_Item_1_3_3", 2, 5));
     }
 }
