@@ -186,13 +186,12 @@ namespace DalsaLix
                 // Load data if needed
                 if (!table.IsDataLoaded && table.RowCount > 0)
                 {
-                    // A table that fails to load is silently left out of the file, and the export
-                    // still succeeds.
+                    // A table that fails to load fails the export, naming the table.
                     try
                     {
                         _dataReader.LoadTableDataOnDemand(table, _dataPath);
                     }
-                    catch { continue; }
+                    catch (Exception ex) { throw new IOException($"Table {table.Name} could not be loaded: {ex.Message}", ex); }
                 }
 
                 if (!table.IsDataLoaded) continue;
@@ -394,6 +393,8 @@ namespace DalsaLix
                         // Save to version cache
                         versionCacheManager?.MarkRecordDirty(table.Id, targetId);
                         versionCacheManager?.UpdateRecordInCache(table, row, _dataPath);
+                        // Flagged at once, so an import that stops on a later error keeps this edit
+                        if (mainViewModel != null) mainViewModel.HasUnsavedChanges = true;
 
                         imported++;
                     }

@@ -893,8 +893,8 @@ namespace DalsaLix
                 Debug.WriteLine($"Property changed: {propertyName}");
                 
                 // After an ID or Name change, each affected row is refreshed so the list shows the
-                // new label. Each refresh replaces that row's dictionary and re-points SelectedRow
-                // at the copy.
+                // new label. Each refresh replaces that row's dictionary; the selected row's
+                // refresh re-points SelectedRow at its copy.
                 if (ViewModel.SelectedRows.Count > 1)
                 {
                     foreach (var row in ViewModel.SelectedRows.ToList())
@@ -1015,10 +1015,13 @@ namespace DalsaLix
                 // replace notification makes the list redraw the entry, which a change inside the
                 // same dictionary would not do. From here on, the table's rows, the view model's
                 // rows, CurrentRows and SelectedRow refer to the copy, not the old instance.
+                bool wasSelected = ReferenceEquals(ViewModel.SelectedRow, row);
                 ViewModel.ReplaceRow(row, updatedRow);
                 Debug.WriteLine($"Row refreshed at index {rowIndex}");
 
-                // Update SelectedRow as well
+                // Update SelectedRow as well, only for the selected row: the other rows of a
+                // multi-select refresh leave the selection where it is
+                if (!wasSelected) return;
                 ViewModel.SelectedRow = updatedRow;
                 
                 // Regenerate SelectedRowProperties to reflect the new values
@@ -1286,9 +1289,9 @@ namespace DalsaLix
             int type = 0;
             int.TryParse(typeValue, out type);
             
-            // Value_2 is enabled if Type is 34, 35, 38, 39 (need Skill ID or Config ID)
-            // Value_2 is disabled for all other types (1, 2, 3, 4, 5, ...)
-            bool enableValue2 = (type == 34 || type == 35 || type == 38 || type == 39);
+            // Value_2 is enabled for the types that take 2 parameters in GetAddonTypes (Skill ID
+            // and a second value); it is disabled for all other types (1, 2, 3, 4, 5, ...)
+            bool enableValue2 = GetAddonTypes().FirstOrDefault(t => t.TypeId == type)?.ParamCount == 2;
             
             // Value_3 is always disabled (not used)
             bool enableValue3 = false;
@@ -1477,10 +1480,10 @@ namespace DalsaLix
                         int type = 0;
                         int.TryParse(typeValue, out type);
                         
-                        // Update Count field based on type:
-                        // - Type 34, 35, 38, 39: 2 parameters (Skill ID + Skill Level)
+                        // Update Count field based on type, as GetAddonTypes lists it:
+                        // - Type 34, 35, 38, 61, 62, 255: 2 parameters (Skill ID + a second value)
                         // - All other types: 1 parameter
-                        string countValue = (type == 34 || type == 35 || type == 38 || type == 39) ? "2" : "1";
+                        string countValue = GetAddonTypes().FirstOrDefault(t => t.TypeId == type)?.ParamCount == 2 ? "2" : "1";
                         
                         var countProp = ViewModel.SelectedRowProperties.FirstOrDefault(p => p.Key == "Count");
                         if (countProp != null && countProp.Value?.ToString() != countValue)
@@ -1714,9 +1717,12 @@ namespace DalsaLix
             if (ViewModel.SelectedRow.TryGetValue("_SourceTable", out var sourceTableObj) && 
                 sourceTableObj is ElementTable sourceTable)
             {
-                // Get the ID to search for
+                // Get the ID to search for; a navigation that cannot go on clears the caller's flag
                 if (!ViewModel.SelectedRow.TryGetValue("ID", out var searchId))
+                {
+                    _isNavigating = false;
                     return;
+                }
 
                 // Find the matching row in the source table
                 var originalRow = sourceTable.Rows.FirstOrDefault(r => 
@@ -1753,6 +1759,10 @@ namespace DalsaLix
                         }), System.Windows.Threading.DispatcherPriority.Loaded);
                         
                     }), System.Windows.Threading.DispatcherPriority.Loaded);
+                }
+                else
+                {
+                    _isNavigating = false;
                 }
             }
         }

@@ -28,8 +28,8 @@ namespace DalsaLix
         private int _iconsPerPage = 48;
 
         /// <summary>
-        /// A category matches an icon when its file name contains any keyword. The two categories
-        /// with empty keyword lists match nothing, and the first shows everything.
+        /// A category matches an icon when its file name contains any keyword. The first category
+        /// shows everything, and the last ("Khác") the icons that no other category matches.
         /// </summary>
         private Dictionary<string, List<string>> _categories = new()
         {
@@ -71,9 +71,10 @@ namespace DalsaLix
             if (currentIconsPerPage != _iconsPerPage && _allIcons.Count > 0)
             {
                 _iconsPerPage = currentIconsPerPage;
-                // The current page number is kept, but at a larger page size it may now point past
-                // the end and show an empty grid.
-                LoadPage(_currentPage);
+                // The current page number is kept, or the last page where the larger page size
+                // leaves fewer pages. Search results stay as they are.
+                if (string.IsNullOrEmpty(SearchTextBox.Text?.Trim()))
+                    LoadPage(Math.Min(_currentPage, Math.Max(0, (_filteredIcons.Count - 1) / _iconsPerPage)));
             }
         }
 
@@ -130,6 +131,13 @@ namespace DalsaLix
             {
                 _filteredIcons = new List<IconItem>(_allIcons);
             }
+            else if (selectedCategory == "Khác")
+            {
+                var allKeywords = _categories.Values.SelectMany(k => k).ToList();
+                _filteredIcons = _allIcons
+                    .Where(icon => !allKeywords.Any(keyword => icon.DdsName.Contains(keyword)))
+                    .ToList();
+            }
             else if (_categories.ContainsKey(selectedCategory))
             {
                 var keywords = _categories[selectedCategory];
@@ -166,9 +174,11 @@ namespace DalsaLix
 
             if (count <= 0)
             {
-                // An empty page clears the grid but leaves the old page label and button states as
-                // they were.
+                // An empty page clears the grid, the page label and both buttons.
                 IconItemsControl.ItemsSource = null;
+                PageInfoTextBlock.Text = "Page 0 / 0";
+                PrevPageButton.IsEnabled = false;
+                NextPageButton.IsEnabled = false;
                 return;
             }
 

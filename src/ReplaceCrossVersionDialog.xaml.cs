@@ -165,8 +165,7 @@ public partial class ReplaceCrossVersionDialog : Window
             var tables = _configParser.ParseConfig(configPath);
             
             // Any table still not loaded after the bulk load is loaded on its own here.
-            // loadedCount counts only those tables, not every table with rows, so the status text
-            // can report fewer tables than were read.
+            // loadedCount counts every table with rows, the tables the status text reports.
             _dataReader.LoadData(tables, _sourceDataPath);
             
             var loadedCount = 0;
@@ -175,17 +174,19 @@ public partial class ReplaceCrossVersionDialog : Window
                 if (!table.IsDataLoaded)
                 {
                     _dataReader.LoadTableDataOnDemand(table, _sourceDataPath);
-                    loadedCount++;
                 }
+                loadedCount++;
             }
 
             // Source tables are stored only after parsing and loading both succeed. On failure,
-            // the earlier source and its mappings stay as they were.
+            // the earlier source and its mappings stay as they were; on success the mappings to
+            // the earlier source's tables are dropped.
             _sourceTables = tables;
+            _mappings.Clear();
+            ReplaceButton.IsEnabled = false;
             SourceTablesListBox.ItemsSource = _sourceTables.Where(t => t.RowCount > 0).ToList();
             LoadSourceButton.Content = "Load Source Config & Data";
-            // Load stays disabled after a success. Browsing for a new source turns it back on, but
-            // mappings to the old tables are not cleared.
+            // Load stays disabled after a success. Browsing for a new source turns it back on.
             LoadSourceButton.IsEnabled = false;
             AutoMapButton.IsEnabled = true;
             
@@ -218,9 +219,13 @@ public partial class ReplaceCrossVersionDialog : Window
         UpdateMapButtonState();
     }
 
+    private void MappedTablesListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        UpdateMapButtonState();
+    }
+
     /// <summary>
-    /// Unmap depends on the mapped list's selection, but that list has no SelectionChanged handler.
-    /// The button is only refreshed when the source or target selection changes.
+    /// Unmap depends on the mapped list's selection; each of the three lists refreshes both buttons.
     /// </summary>
     private void UpdateMapButtonState()
     {

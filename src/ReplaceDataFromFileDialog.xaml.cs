@@ -51,6 +51,8 @@ namespace DalsaLix
 
         private void LoadSourceFile()
         {
+            // The table of a file loaded before is dropped, so a failed load leaves none to use.
+            _sourceTable = null;
             try
             {
                 // Without a selected table there is nothing to match, so the file is not read.

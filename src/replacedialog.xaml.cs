@@ -302,8 +302,8 @@ namespace DalsaLix
             // Each replaced record is marked dirty and cached, so the save writes it.
             var mainViewModel = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
 
-            // _matches is not cleared afterwards, so a second Replace All works on the same rows
-            // with the same find text.
+            // _matches is cleared afterwards, so a second Replace All needs a new Find All and
+            // does not replace the same cells again.
             foreach (var match in _matches)
             {
                 // The row is read again here rather than using OriginalValue, so a cell changed
@@ -314,10 +314,12 @@ namespace DalsaLix
                 string valueStr = value?.ToString() ?? "";
                 string newValue;
 
-                // With whole-field matching the cell is replaced outright, because Find All only
-                // matched cells equal to the search text.
+                // With whole-field matching the cell is replaced outright, and only where it equals
+                // the find text: Find All may have matched a substring before the box was checked.
                 if (wholeWord)
                 {
+                    if (!valueStr.Equals(findText, comparison))
+                        continue;
                     // Replace entire value
                     newValue = replaceText;
                 }
@@ -359,6 +361,7 @@ namespace DalsaLix
                 }
             }
 
+            _matches.Clear();
             ResultsTextBlock.Text = $"Successfully replaced {replaceCount} occurrence(s).\n\n" +
                 $"Don't forget to save your changes!";
 

@@ -51,10 +51,10 @@ namespace DalsaLix.Converters
                 }
 
                 // Date picker for time fields
-                if (property.Key.Contains("_Time_") || property.Key.EndsWith("_Time") || property.Key == "Start_Time" || property.Key == "End_Time")
+                if (!property.Key.EndsWith("_ID") && (property.Key.Contains("_Time_") || property.Key.EndsWith("_Time") || property.Key == "Start_Time" || property.Key == "End_Time"))
                 {
-                    // Runs before the ID rules, so a key such as Life_Time_Award_1_Item_ID
-                    // contains "_Time_" and gets the date picker, not the item template.
+                    // Runs before the ID rules; a key ending in _ID, such as
+                    // Life_Time_Award_1_Item_ID, is left to the award rules below.
                     return DatePickerTemplate ?? DefaultTemplate ?? base.SelectTemplate(item, container);
                 }
 

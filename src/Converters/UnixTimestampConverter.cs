@@ -49,9 +49,8 @@ namespace DalsaLix.Converters
                     // back to UTC.
                     DateTime utc = dt.Kind == DateTimeKind.Utc ? dt : dt.ToUniversalTime();
                     long unixTime = (long)(utc - UnixEpoch).TotalSeconds;
-                    // Narrowing to int wraps silently for dates past 2038 instead of throwing, so
-                    // the catch does not cover it.
-                    return (int)unixTime;
+                    // A date past 2038 does not fit the int field, so the stored value is kept.
+                    return unixTime > int.MaxValue ? Binding.DoNothing : (int)unixTime;
                 }
                 return 0;
             }

@@ -95,15 +95,17 @@ public class ValidationConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        return value?.ToString() ?? string.Empty;
+        // Shown in the binding's culture, the one ConvertBack parses with
+        return System.Convert.ToString(value, culture) ?? string.Empty;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         var text = value?.ToString() ?? string.Empty;
 
+        // A cleared box clears a nullable number
         if (string.IsNullOrWhiteSpace(text))
-            return targetType == typeof(string) ? string.Empty : Binding.DoNothing;
+            return targetType == typeof(string) ? string.Empty : Nullable.GetUnderlyingType(targetType) != null ? null! : Binding.DoNothing;
 
         try
         {
@@ -116,14 +118,14 @@ public class ValidationConverter : IValueConverter
 
             if (targetType == typeof(float) || targetType == typeof(float?))
             {
-                if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float floatValue))
+                if (float.TryParse(text, NumberStyles.Float, culture, out float floatValue))
                     return floatValue;
                 return Binding.DoNothing;
             }
 
             if (targetType == typeof(double) || targetType == typeof(double?))
             {
-                if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double doubleValue))
+                if (double.TryParse(text, NumberStyles.Float, culture, out double doubleValue))
                     return doubleValue;
                 return Binding.DoNothing;
             }

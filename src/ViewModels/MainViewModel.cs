@@ -272,8 +272,9 @@ namespace DalsaLix.ViewModels
         }
 
         /// <summary>Search Linear mode: jump to the next record whose ID or Name contains the term,
-        /// continuing after the last match and wrapping around once when the end is reached.</summary>
-        private void PerformSearchLinear()
+        /// continuing after the last match and wrapping around once when the end is reached; the
+        /// wrapped walk stops past the row where the search began (stopTableIdx, stopRowIdx).</summary>
+        private void PerformSearchLinear(int stopTableIdx = -1, int stopRowIdx = -1)
         {
             if (string.IsNullOrWhiteSpace(SearchText) || Tables.Count == 0) return;
 
@@ -313,7 +314,7 @@ namespace DalsaLix.ViewModels
                 for (int i = searchFromRow; i < table.Rows.Count; i++)
                 {
                     // After wrapping, stop once we pass the starting point
-                    if (tIdx == startTableIdx && i > startRowIdx && _searchWrapped)
+                    if (tIdx == stopTableIdx && i > stopRowIdx && _searchWrapped)
                     {
                         _searchWrapped = false;
                         StatusMessage = "Search Linear: đã duyệt hết, không tìm thấy thêm \"" + searchTerm + "\"";
@@ -326,6 +327,7 @@ namespace DalsaLix.ViewModels
                     {
                         _searchTableIndex = tIdx;
                         _searchRowIndex = i;
+                        _searchWrapped = false;
 
                         // Navigate to this result — SelectedRow set after table so DataGrid scrolls to correct row
                         if (SelectedTable != table)
@@ -352,7 +354,7 @@ namespace DalsaLix.ViewModels
                 _searchWrapped = true;
                 _searchTableIndex = 0;
                 _searchRowIndex = -1;
-                PerformSearchLinear();
+                PerformSearchLinear(startTableIdx, startRowIdx);
             }
             else
             {
@@ -942,8 +944,9 @@ namespace DalsaLix.ViewModels
             try
             {
                 // Copies the current file first so the new path starts as a full copy and only
-                // dirty records need patching.
-                File.Copy(DataPath, newPath, true);
+                // dirty records need patching; the same file needs no copy.
+                if (!string.Equals(Path.GetFullPath(DataPath), Path.GetFullPath(newPath), StringComparison.OrdinalIgnoreCase))
+                    File.Copy(DataPath, newPath, true);
 
                 var success = _versionCacheManager.SaveDirtyRecordsToDataFile(newPath, Tables.ToList(), msg => StatusMessage = msg);
                 if (!success)
