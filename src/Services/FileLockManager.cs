@@ -43,7 +43,7 @@ namespace DalsaLix.Services
                 {
                     // A lock file that cannot be read or parsed throws, and the catch below
                     // returns false. A file holding JSON null deserializes to null and is
-                    // overwritten.
+                    // replaced.
                     var existingLockJson = File.ReadAllText(lockFilePath);
                     var existingLock = JsonSerializer.Deserialize<LockInfo>(existingLockJson);
 
@@ -69,13 +69,17 @@ namespace DalsaLix.Services
                             File.Delete(lockFilePath);
                         }
                     }
+                    else
+                    {
+                        File.Delete(lockFilePath);
+                    }
                 }
 
                 // Tạo lock info mới
                 var lockInfo = new LockInfo
                 {
                     InstanceId = instanceId,
-                    ProcessId = System.Diagnostics.Process.GetCurrentProcess().Id,
+                    ProcessId = Environment.ProcessId,
                     LockTime = DateTime.Now,
                     MachineName = Environment.MachineName
                 };
