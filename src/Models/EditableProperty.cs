@@ -117,7 +117,7 @@ namespace DalsaLix.Models
             }
         }
 
-        // Add observable property changed handler
+        // Runs after the generated Value setter changes the value
         partial void OnValueChanged(object value)
         {
             // Skip processing if disposed

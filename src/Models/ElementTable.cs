@@ -16,7 +16,7 @@ namespace DalsaLix.Models
         public List<ElementField> Fields { get; set; } = new();
         public List<Dictionary<string, object>> Rows { get; set; } = new();  // This will be empty initially
 
-        // New properties for tracking size and state
+        // Size and state of the table in the file
         public int RowSize { get; set; }
         public bool IsEmpty { get; set; }
         public int RowCount { get; set; }
@@ -50,7 +50,6 @@ namespace DalsaLix.Models
         /// </summary>
         public bool IsVariableLengthTable { get; set; } = false;
 
-        // Add backing field for raw data
         public byte[] RawData { get; set; }  // Stores raw table data
 
         /// <summary>

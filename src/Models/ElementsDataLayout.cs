@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace DalsaLix.Models
 {
     /// <summary>
-    /// Post-decompression layout (selementdata.bin) derived from purchase_list / stylealbum / map reference clients.
+    /// Layout of elements.data after decompression.
     /// MD5 appears after table 12; smaller modules follow after tables 22 and 55.
     /// </summary>
     public class ElementsDataLayout

@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace DalsaLix.Services
 {
     /// <summary>
-    /// Quản lý lock file để đảm bảo chỉ một instance có quyền ghi EncryptionData.txt
-    /// Sử dụng lock file riêng biệt (EncryptionData.txt.lock) thay vì lock trực tiếp file data
+    /// Quản lý lock file để đảm bảo chỉ một instance có quyền ghi elements.data
+    /// Sử dụng lock file riêng biệt (elements.data.lock) thay vì lock trực tiếp file data
     /// </summary>
     public class FileLockManager
     {

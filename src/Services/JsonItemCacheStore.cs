@@ -205,7 +205,7 @@ namespace DalsaLix.Services
         }
 
         /// <summary>
-        /// Clean up current instance when LUL container is closed
+        /// Clean up the current instance's cache when it closes
         /// </summary>
         public void CleanupCurrentInstance(string dataPath)
         {
