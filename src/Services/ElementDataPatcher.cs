@@ -5,7 +5,7 @@ using DalsaLix.Models;
 namespace DalsaLix.Services;
 
 /// <summary>
-/// 使用原文件Patch方式保存ELEMENTDATATABLE.DAT
+/// 使用原文件Patch方式保存elements.data
 /// 支持内存优化：只补丁已加载的表，未加载的表保持原文件不变
 /// Enhanced with Dirty Data tracking for optimized saves
 /// </summary>
@@ -145,10 +145,10 @@ public class ElementDataPatcher
                 Debug.WriteLine($"  This table is known to be sensitive to structure changes");
             }
 
-            var dirtyRecords = changedTable; // 保守起见保存整个表
-            var originalRowCount = dirtyRecords.OriginalRowCount;
-            var newRowCount = dirtyRecords.Rows.Count;
-            var rowSize = dirtyRecords.ActualTypeSize;
+            // 保守起见保存整个表
+            var originalRowCount = changedTable.OriginalRowCount;
+            var newRowCount = changedTable.Rows.Count;
+            var rowSize = changedTable.ActualTypeSize;
 
             // CRITICAL: Validate row counts before any processing
             if (originalRowCount < 0 || newRowCount < 0)
@@ -415,13 +415,11 @@ public class ElementDataPatcher
     private void SerializeWStringToBytes(byte[] data, int offset, string value, int maxLength)
     {
         // 固定长度的WString：字段从开始偏移的连续字节（不包含前缀length）
-        var fixedLength = maxLength;
-
         // UTF-16LE编码（Windows默认）
         var strBytes = System.Text.Encoding.Unicode.GetBytes(value);
-        var copyLength = Math.Min(strBytes.Length, fixedLength - 2); // -2给NUL结尾
+        var copyLength = Math.Min(strBytes.Length, maxLength - 2); // -2给NUL结尾
         // 先清零整个字段（底是原始字节，旧字符串可能更长）
-        Array.Clear(data, offset, fixedLength);
+        Array.Clear(data, offset, maxLength);
         Array.Copy(strBytes, 0, data, offset, copyLength);
     }
 

@@ -373,7 +373,7 @@ public class ElementDataReaderV2
         else if (typeSize != expectedSize && expectedSize > 0)
         {
             // TypeSize不匹配，但先检查是否是合理的大小（允许一定差异）
-            // element_config.json定义的可能不完整，实际TypeSize可能更大
+            // .cfg 配置定义的可能不完整，实际TypeSize可能更大
             if (typeSize < 4 || typeSize > 10000)
             {
                 needsScan = true;
@@ -891,8 +891,8 @@ public class ElementDataReaderV2
             if (table.IsEmpty)
             {
                 // 写入空表：TypeSize=4 (假设空表用这个大小) 和 RowCount=0
-                writer.Write((int)4);
-                writer.Write((int)0);
+                writer.Write(4);
+                writer.Write(0);
                 System.Diagnostics.Debug.WriteLine($"Wrote empty table {table.Id} - {table.Name}");
             }
             else
@@ -1044,13 +1044,11 @@ public class ElementDataReaderV2
 
     /// <summary>
     /// 将宽字符串序列化到字节数组中
-    /// maxLength: 字节数
+    /// maxBytes: 字节数
     /// </summary>
-    private void SerializeWStringToBytes(byte[] data, int offset, string? value, int maxLength)
+    private void SerializeWStringToBytes(byte[] data, int offset, string? value, int maxBytes)
     {
         // 所有字符串字段都使用固定长度，不能改变
-        int maxBytes = maxLength;
-
         // 如果值为null或空，全部用0填充
         if (string.IsNullOrEmpty(value))
         {
@@ -1080,7 +1078,7 @@ public class ElementDataReaderV2
             if (safeMaxBytes % 2 != 0) safeMaxBytes--;
             
             Array.Copy(valueBytes, 0, data, offset, safeMaxBytes);
-            System.Diagnostics.Debug.WriteLine($"WARNING: String truncated from {valueBytes.Length} to {safeMaxBytes} bytes (maxLength={maxLength})");
+            System.Diagnostics.Debug.WriteLine($"WARNING: String truncated from {valueBytes.Length} to {safeMaxBytes} bytes (maxBytes={maxBytes})");
         }
     }
 

@@ -551,8 +551,7 @@ ON CONFLICT(table_id, item_id) DO UPDATE SET
             // Only the low byte of the first little-endian Int32 is kept, so the result is 0..255;
             // a header of 0x00000105 gives version 5. A file shorter than four bytes throws and
             // ends in the catch, returning 0.
-            var version = firstInt & 0xFF;
-            return version;
+            return firstInt & 0xFF;
         }
         catch (Exception ex)
         {

@@ -176,8 +176,7 @@ CREATE INDEX IF NOT EXISTS idx_records_table ON records(table_id);";
                     int headerVal = reader.ReadInt32();
                     // The upper three bytes are discarded, so files differing only there map to
                     // the same cache folder.
-                    int baseVersion = headerVal & 0xFF;
-                    return baseVersion;
+                    return headerVal & 0xFF;
                 }
             }
             catch (Exception ex)
@@ -377,8 +376,8 @@ CREATE INDEX IF NOT EXISTS idx_records_table ON records(table_id);";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT data FROM records WHERE table_id = $tableId AND record_id = $recordId LIMIT 1;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)table.Id);
-                    cmd.Parameters.AddWithValue("$recordId", (long)recordId);
+                    cmd.Parameters.AddWithValue("$tableId", table.Id);
+                    cmd.Parameters.AddWithValue("$recordId", recordId);
                     object? dataObj = cmd.ExecuteScalar();
                     // ExecuteScalar yields null when no row matches, so the type test also covers
                     // "not found".
@@ -674,7 +673,7 @@ CREATE INDEX IF NOT EXISTS idx_records_table ON records(table_id);";
                         {
                             // GetProcessById throws ArgumentException when no such process is
                             // running. Only that exception leads to deletion.
-                            var process = Process.GetProcessById(processId);
+                            Process.GetProcessById(processId);
                             // Process is still running - keep cache!
                             Debug.WriteLine($"⚡ Process {processId} still running, keeping cache");
                         }
@@ -893,8 +892,8 @@ CREATE INDEX IF NOT EXISTS idx_records_table ON records(table_id);";
                     cmd.CommandText = @"
 INSERT INTO records(table_id, record_id, data) VALUES($tableId, $recordId, $data)
 ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)table.Id);
-                    cmd.Parameters.AddWithValue("$recordId", (long)recordId);
+                    cmd.Parameters.AddWithValue("$tableId", table.Id);
+                    cmd.Parameters.AddWithValue("$recordId", recordId);
                     cmd.Parameters.AddWithValue("$data", json);
                     cmd.ExecuteNonQuery();
                     Debug.WriteLine($"✓ Updated record {recordId} in SQLite cache for table {table.Id}");
@@ -917,8 +916,8 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "DELETE FROM records WHERE table_id = $tableId AND record_id = $recordId;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)tableId);
-                    cmd.Parameters.AddWithValue("$recordId", (long)recordId);
+                    cmd.Parameters.AddWithValue("$tableId", tableId);
+                    cmd.Parameters.AddWithValue("$recordId", recordId);
                     int rows = cmd.ExecuteNonQuery();
                     if (rows > 0)
                     {
@@ -983,8 +982,8 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "DELETE FROM records WHERE table_id = $tableId AND record_id = $recordId;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)table.Id);
-                    cmd.Parameters.AddWithValue("$recordId", (long)recordId);
+                    cmd.Parameters.AddWithValue("$tableId", table.Id);
+                    cmd.Parameters.AddWithValue("$recordId", recordId);
                     int rows = cmd.ExecuteNonQuery();
                     if (rows > 0) Debug.WriteLine($"✓ Deleted record {recordId} from SQLite cache for table {table.Id}");
                 }
@@ -1016,7 +1015,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "DELETE FROM records WHERE table_id = $tableId;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)table.Id);
+                    cmd.Parameters.AddWithValue("$tableId", table.Id);
                     int rows = cmd.ExecuteNonQuery();
                     Debug.WriteLine($"✓ Invalidated SQLite cache for table {table.Id} ({rows} records)");
                 }
@@ -1034,7 +1033,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
         {
             try
             {
-                // CRITICAL: Use GetVersionCachePath to match where caches are actually stored!
+                // GetVersionCachePath is where the caches are actually stored.
                 string cachePath = GetVersionCachePath(dataPath);
                 
                 if (Directory.Exists(cachePath))
@@ -1162,7 +1161,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 (t.HasRowCountChanged || t.HasStructureChange))
                 .ToList();
 
-            // ===== DEBUG: Track what we're about to save =====
+            // Trace what is about to be saved
             System.Diagnostics.Debug.WriteLine($"\\n===== SAVE OPERATION DEBUG =====");
             System.Diagnostics.Debug.WriteLine($"Dirty record count: {dirtyCount}");
             System.Diagnostics.Debug.WriteLine($"Tables with structure changes: {tablesWithStructureChanges.Count}");
@@ -1262,7 +1261,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 // Save successful - clear all dirty flags
                 ClearDirtyFlags();
                 
-                // CRITICAL: Reset tracking state after successful save
+                // Reset tracking state after successful save
                 // This allows subsequent saves to work correctly
                 foreach (var table in tables.Where(t => t.IsDataLoaded))
                 {
@@ -1429,8 +1428,8 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                         DataOffset = table.DataOffset,
                         RowCount = table.Rows?.Count ?? 0,
                         RowSize = table.ActualTypeSize,
-                        OriginalRowCount = table.Rows?.Count ?? 0,  // ← CRITICAL: Update to new count after save
-                        StructureChanged = false  // ← Reset flag after save
+                        OriginalRowCount = table.Rows?.Count ?? 0,  // the saved count is the new original
+                        StructureChanged = false  // the save wrote the new structure
                     };
                 }
 
@@ -1457,8 +1456,8 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT data FROM records WHERE table_id = $tableId AND record_id = $recordId LIMIT 1;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)tableId);
-                    cmd.Parameters.AddWithValue("$recordId", (long)recordId);
+                    cmd.Parameters.AddWithValue("$tableId", tableId);
+                    cmd.Parameters.AddWithValue("$recordId", recordId);
                     object? dataObj = cmd.ExecuteScalar();
                     if (dataObj is string json)
                     {
@@ -1489,7 +1488,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT data FROM records WHERE table_id = $tableId;";
-                    cmd.Parameters.AddWithValue("$tableId", (long)tableId);
+                    cmd.Parameters.AddWithValue("$tableId", tableId);
                     using var reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
@@ -1593,7 +1592,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                                 using (var cmd = conn.CreateCommand())
                                 {
                                     cmd.CommandText = "SELECT record_id FROM records WHERE table_id = $tableId;";
-                                    cmd.Parameters.AddWithValue("$tableId", (long)tableId);
+                                    cmd.Parameters.AddWithValue("$tableId", tableId);
                                     using (var reader = cmd.ExecuteReader())
                                     {
                                         while (reader.Read())
@@ -1611,7 +1610,7 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                                         // The IN list is built from ints read from the database,
                                         // so it holds only digits and commas.
                                         cmd.CommandText = $"DELETE FROM records WHERE table_id = $tableId AND record_id IN ({string.Join(",", cacheIds)});";
-                                        cmd.Parameters.AddWithValue("$tableId", (long)tableId);
+                                        cmd.Parameters.AddWithValue("$tableId", tableId);
                                         cmd.ExecuteNonQuery();
                                         removedOrphanedCount += cacheIds.Count;
                                         Debug.WriteLine($"   🗑️ Removed {cacheIds.Count} orphaned records from SQLite cache");
@@ -1663,10 +1662,10 @@ ON CONFLICT(table_id, record_id) DO UPDATE SET data = excluded.data;";
                                     // record. Any failure here is ignored and the cached name
                                     // stays.
                                     var mainWindow = System.Windows.Application.Current?.MainWindow as MainWindow;
-                                    var myVm = mainWindow?.DataContext as DalsaLix.ViewModels.MainViewModel;
-                                    if (myVm?.IsReplaceNamePatchActive == true)
+                                    var viewModel = mainWindow?.DataContext as DalsaLix.ViewModels.MainViewModel;
+                                    if (viewModel?.IsReplaceNamePatchActive == true)
                                     {
-                                        var itemEntry = myVm.ItemCacheManager.GetItemFromTable(recordId, tableId, dataPath);
+                                        var itemEntry = viewModel.ItemCacheManager.GetItemFromTable(recordId, tableId, dataPath);
                                         if (itemEntry != null && tableRow.ContainsKey("Name"))
                                         {
                                             tableRow["Name"] = itemEntry.Name;
