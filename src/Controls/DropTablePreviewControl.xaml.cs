@@ -14,14 +14,14 @@ namespace DalsaLix.Controls
 {
     public partial class DropTablePreviewControl : UserControl
     {
-        // === INSTANCE-BASED CACHE: Per-Element-tab instance ===
+        // The item cache of this window's instance
         private ItemCacheManager _itemCacheManager;
         private string _dataPath;
         
         private Dictionary<string, object> _rowData;
         private Dictionary<string, EditableProperty> _editableProperties;
         private Action _onDataChanged;
-        private Action _onApplyCompleted;  // ✅ Callback after Apply (reload to sync with OUT)
+        private Action _onApplyCompleted;  // Callback after Apply (reloads the record's properties)
         
         private Dictionary<string, float> _pendingChanges = new Dictionary<string, float>();
         private List<(Slider slider, TextBox textBox, TextBlock valueLabel, string fieldName)> _sliders = new();
@@ -40,19 +40,19 @@ namespace DalsaLix.Controls
             return _tableId == 45 ? $"Materials_{index}_Probability" : $"Item_Drop_Chance_{index}";
         }
 
-        // ✅ Helper: Convert rate to UI percentage (0-100)
+        // Helper: Convert rate to UI percentage (0-100)
         private float RateToPercent(float rate)
         {
             return _ratesArePercentage ? rate : rate * 100f;
         }
         
-        // ✅ Helper: Convert UI percentage to actual rate value
+        // Helper: Convert UI percentage to actual rate value
         private float PercentToRate(float percent)
         {
             return _ratesArePercentage ? percent : percent / 100f;
         }
         
-        // ✅ Helper: Get max rate total (100 for percentage, 1.0 for fraction)
+        // Helper: Get max rate total (100 for percentage, 1.0 for fraction)
         private float MaxRate => _ratesArePercentage ? 100f : 1f;
 
         public DropTablePreviewControl()
@@ -99,11 +99,11 @@ namespace DalsaLix.Controls
             ItemsPanel.Children.Clear();
             _sliders.Clear();
 
-            // ✅ Dynamic MaxItems based on TableID
+            // MaxItems depends on the table
             int maxItems = _tableId == 45 ? 32 : 64;
             Debug.WriteLine($"[DropTablePreview] RefreshDisplay for Table {_tableId}, maxItems = {maxItems}");
 
-            // 🔍 Auto-detect rate format: check first valid item's rate
+            // Auto-detect rate format: check first valid item's rate
             bool isPercentageFormat = false;
             for (int i = 1; i <= maxItems; i++)
             {
@@ -131,7 +131,7 @@ namespace DalsaLix.Controls
             _ratesArePercentage = isPercentageFormat;
             Debug.WriteLine($"[DropTablePreview] Rate format: {(isPercentageFormat ? "0-100 (percentage)" : "0-1 (fraction)")}");
             
-            // ✅ Iterate items with dynamic field names
+            // Iterate items with the table's field names
             for (int i = 1; i <= maxItems; i++)
             {
                 string itemIdField = GetItemIdField(i);
@@ -158,7 +158,7 @@ namespace DalsaLix.Controls
                     itemName = cached.Name;
                 }
 
-                // ✅ CHECK: Use pending value if exists, otherwise use data value
+                // Use pending value if exists, otherwise use data value
                 if (_pendingChanges.TryGetValue(dropChanceField, out float pendingValue))
                 {
                     dropChance = pendingValue;
@@ -188,7 +188,7 @@ namespace DalsaLix.Controls
             float total = 0f;
             var items = new List<(string fieldName, float rate)>();
 
-            // ✅ Dynamic MaxItems based on TableID
+            // MaxItems depends on the table
             int maxItems = _tableId == 45 ? 32 : 64;
 
             for (int i = 1; i <= maxItems; i++)
@@ -222,7 +222,7 @@ namespace DalsaLix.Controls
                 // OVERFLOW: Total > 100% → Normalize to exactly 100%
                 Debug.WriteLine($"[DropTable] Total rate = {RateToPercent(total):F2}% (OVERFLOW) - Smart adjusting to 100%...");
                 
-                // ✅ Proportional normalization for all items to reach 100
+                // Proportional normalization for all items to reach 100
                 float normalizeFactor = MaxRate / total;
                 
                 foreach (var (fieldName, rate) in items)
@@ -303,17 +303,15 @@ namespace DalsaLix.Controls
             };
             Grid.SetColumn(removeButton, 1);
             
-            // Store index in closure for click handler
-            int capturedIndex = index;
             // The slot number is captured per panel, so each remove button clears its own 1-based
             // slot even after other slots change.
             removeButton.Click += (s, e) => 
             {
-                RemoveItem(capturedIndex);
+                RemoveItem(index);
             };
             header.Children.Add(removeButton);
 
-            // ✅ Value text box (moved to header, no spinner buttons)
+            // Value text box in the header, no spinner buttons
             var valueTextBox = new TextBox
             {
                 Text = $"{RateToPercent(dropChance):F2}",
@@ -331,7 +329,7 @@ namespace DalsaLix.Controls
 
             stack.Children.Add(header);
 
-            // ✅ Buttons Left + Slider Right in ONE ROW
+            // Decrease button, slider and increase button in one row
             var sliderGrid = new Grid { Margin = new Thickness(0, 0, 0, 0) };
             sliderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });  // Button decrease
             sliderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });  // Slider
@@ -426,7 +424,7 @@ namespace DalsaLix.Controls
                     slider.Value = roundedValue;
                 }
 
-                // ✅ Store delta (change in value)
+                // Delta (change in value)
                 float oldRate = (float)Math.Round(PercentToRate((float)e.OldValue), 4);
                 // e.OldValue is the value before this change. A rounding write a few lines up does
                 // not re-enter this handler, because _isUpdating is already true, so the delta is
@@ -434,10 +432,10 @@ namespace DalsaLix.Controls
                 float newRate = (float)Math.Round(PercentToRate((float)slider.Value), 4);
                 float delta = newRate - oldRate;
                 
-                // ✅ Store raw value changed by the user
+                // Store raw value changed by the user
                 _pendingChanges[fieldName] = newRate;
                 
-                // ✅ Redistribute delta proportionally among OTHER slots
+                // Redistribute delta proportionally among OTHER slots
                 DistributeDelta(slider, delta);
                 
                 valueTextBox.Text = $"{slider.Value:F2}";
@@ -469,10 +467,10 @@ namespace DalsaLix.Controls
                     
                     slider.Value = newValue;
 
-                    // ✅ Store raw value
+                    // Store raw value
                     _pendingChanges[fieldName] = proposedNewRate;
                     
-                    // ✅ Proportional distribute as before
+                    // Distribute proportionally, as the slider does
                     DistributeDelta(slider, delta);
                     
                     valueTextBox.Text = $"{slider.Value:F2}";
@@ -591,7 +589,7 @@ namespace DalsaLix.Controls
         {
             if (_rowData == null) return;
 
-            // ✅ Dynamic field names based on TableID
+            // The table's field names
             string itemIdField = GetItemIdField(slotIndex);
             string dropChanceField = GetDropChanceField(slotIndex);
 
@@ -600,20 +598,20 @@ namespace DalsaLix.Controls
             if (_rowData.TryGetValue(itemIdField, out var idObj) && idObj != null)
                 int.TryParse(idObj.ToString(), out itemId);
 
-            // **Important:** Update _rowData directly with zeros
+            // Update _rowData directly with zeros
             // Use 0f (float literal) for drop chance to keep consistent type
             _rowData[itemIdField] = 0;
             _rowData[dropChanceField] = 0f;
 
-            // **Remove from pending changes** - don't track removals separately
+            // Remove from pending changes - don't track removals separately
             _pendingChanges.Remove(dropChanceField);
 
-            // **Also update EditableProperty** if it still exists (temporary always)
+            // Also update EditableProperty if it still exists
             if (_editableProperties != null)
             {
-                if (_editableProperties.TryGetValue(itemIdField, out var idProp))  // ✅ Dynamic field
+                if (_editableProperties.TryGetValue(itemIdField, out var idProp))
                     idProp.Value = 0;
-                if (_editableProperties.TryGetValue(dropChanceField, out var rateProp))  // ✅ Dynamic field
+                if (_editableProperties.TryGetValue(dropChanceField, out var rateProp))
                     rateProp.Value = 0f;  // Use 0f for consistency
             }
 
@@ -630,7 +628,7 @@ namespace DalsaLix.Controls
         {
             if (_rowData == null) return;
 
-            // ✅ Dynamic MaxItems based on TableID
+            // MaxItems depends on the table
             int maxItems = _tableId == 45 ? 32 : 64;
 
             // Find first empty slot
@@ -640,7 +638,7 @@ namespace DalsaLix.Controls
             for (int i = 1; i <= maxItems; i++)
             {
                 string itemIdField = GetItemIdField(i);
-                if (_rowData.TryGetValue(itemIdField, out var itemIdObj))  // ✅ Dynamic field
+                if (_rowData.TryGetValue(itemIdField, out var itemIdObj))
                 {
                     if (itemIdObj == null || (int.TryParse(itemIdObj.ToString(), out int id) && id == 0))
                     {
@@ -667,7 +665,7 @@ namespace DalsaLix.Controls
             for (int i = 1; i <= maxItems; i++)
             {
                 string itemIdField = GetItemIdField(i);
-                if (_rowData.TryGetValue(itemIdField, out var itemIdObj) && itemIdObj != null)  // ✅ Dynamic field
+                if (_rowData.TryGetValue(itemIdField, out var itemIdObj) && itemIdObj != null)
                 {
                     if (int.TryParse(itemIdObj.ToString(), out int id) && id > 0)
                         currentCount++;
@@ -684,18 +682,18 @@ namespace DalsaLix.Controls
             string newItemIdField = GetItemIdField(emptySlot);
             // The ID is stored as an int and the chance as a float. Later code accepts either a
             // float or parseable text, so both forms stay readable.
-            _rowData[newItemIdField] = itemId.Value;  // ✅ Dynamic field
+            _rowData[newItemIdField] = itemId.Value;
             
-            // **Default drop chance as float literal**
+            // Default drop chance as float literal
             string newDropChanceField = GetDropChanceField(emptySlot);
-            _rowData[newDropChanceField] = 0f;  // ✅ Dynamic field
+            _rowData[newDropChanceField] = 0f;
 
-            // Also update EditableProperty if it exists (temporary always)
+            // Also update EditableProperty if it exists
             if (_editableProperties != null)
             {
-                if (_editableProperties.TryGetValue(newItemIdField, out var idProp))  // ✅ Dynamic field
+                if (_editableProperties.TryGetValue(newItemIdField, out var idProp))
                     idProp.Value = itemId.Value;
-                if (_editableProperties.TryGetValue(newDropChanceField, out var rateProp))  // ✅ Dynamic field
+                if (_editableProperties.TryGetValue(newDropChanceField, out var rateProp))
                     rateProp.Value = 0f;  // Use 0f for consistency
             }
 
@@ -728,7 +726,7 @@ namespace DalsaLix.Controls
                 Background = System.Windows.Media.Brushes.Transparent
             };
 
-            // === Rounded panel wrapper ===
+            // Rounded panel wrapper
             var panel = new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(37, 37, 38)),
@@ -947,7 +945,7 @@ namespace DalsaLix.Controls
             {
                 if (resultsList.SelectedItem is ListBoxItem lbi && lbi.Tag is int selectedId)
                 {
-                    // ✅ Flag to prevent TextChanged from triggering a new search
+                    // Flag to prevent TextChanged from triggering a new search
                     isSelectingFromList = true;
                     inputBox.Text = selectedId.ToString();
                     inputBox.Foreground = new SolidColorBrush(Color.FromRgb(220, 220, 220));
@@ -1057,7 +1055,7 @@ namespace DalsaLix.Controls
             // Collect all non-empty item rates with their ABSOLUTE VALUES (not converted)
             var itemRates = new Dictionary<string, float>();
             
-            // ✅ Dynamic MaxItems based on TableID
+            // MaxItems depends on the table
             int maxItems = _tableId == 45 ? 32 : 64;
 
             // Scan all rows to find all existing rates
@@ -1139,14 +1137,14 @@ namespace DalsaLix.Controls
             // reach the row until Apply is pressed.
             if (_rowData != null && _pendingChanges.Count > 0)
             {
-                // ✅ COUNTER for debug
+                // Written and missing fields; Apply reports only when a field was written
                 int successCount = 0;
                 int notFoundCount = 0;
                 
                 Debug.WriteLine($"[DropTable] Applying {_pendingChanges.Count} rate changes (auto-adjusted)...");
-                Debug.WriteLine("[DropTable] STEP 1: Updating _rowData with new values...");
+                Debug.WriteLine("[DropTable] Updating _rowData with new values...");
                 
-                // ✅ STEP 1: Update _rowData with new values
+                // Update _rowData with new values
                 foreach (var change in _pendingChanges)
                 {
                     // Only fields that already exist in the row are written. Pending keys missing
@@ -1164,12 +1162,12 @@ namespace DalsaLix.Controls
                     }
                 }
                 
-                Debug.WriteLine($"[DropTable] STEP 1.5: Normalizing rates to 100%...");
+                Debug.WriteLine("[DropTable] Normalizing rates to 100%...");
                 NormalizeRates();
                 
-                Debug.WriteLine("[DropTable] STEP 2: Syncing EditableProperty with updated _rowData...");
+                Debug.WriteLine("[DropTable] Syncing EditableProperty with updated _rowData...");
                 
-                // ✅ STEP 2: Sync EditableProperty (temporary always)
+                // Sync EditableProperty
                 foreach (var change in _pendingChanges)
                 {
                     if (_editableProperties != null && 
@@ -1197,14 +1195,14 @@ namespace DalsaLix.Controls
                 
                 Debug.WriteLine($"[DropTable] ✓ Applied {successCount} changes to RowData, {notFoundCount} not found");
                 
-                // ✅ CRITICAL: Trigger auto-save via callback
+                // Trigger auto-save via callback
                 if (successCount > 0)
                 {
-                    Debug.WriteLine("[DropTable] STEP 3: Invoking callback → Final cache update");
+                    Debug.WriteLine("[DropTable] Invoking callback → Final cache update");
                     _onDataChanged?.Invoke();
                     
-                    // ✅ STEP 4: Reload SelectedRowProperties to sync with OUT Database
-                    Debug.WriteLine("[DropTable] STEP 4: Invoking onApplyCompleted → Reload SelectedRowProperties");
+                    // Reload SelectedRowProperties to sync with the saved record
+                    Debug.WriteLine("[DropTable] Invoking onApplyCompleted → Reload SelectedRowProperties");
                     _onApplyCompleted?.Invoke();
                 }
             }
@@ -1217,7 +1215,7 @@ namespace DalsaLix.Controls
             // Calculate TOTAL including pending changes (so total updates as user edits)
             float total = 0f;
 
-            // ✅ Dynamic MaxItems based on TableID
+            // MaxItems depends on the table
             int maxItems = _tableId == 45 ? 32 : 64;
 
             for (int i = 1; i <= maxItems; i++)

@@ -40,7 +40,7 @@ public partial class NpcShopPreviewControl : UserControl
     private int _currentTabIndex = 0;
     private Dictionary<Button, int> _buttonToPageIndex = new();
 
-    // Data for Item Loading (same as SkillPreviewControl)
+    // Data for Item Loading
     private List<ElementTable>? _allTables;
     private string? _dataPath;
     private ElementDataReaderV2? _dataReader;
@@ -52,7 +52,7 @@ public partial class NpcShopPreviewControl : UserControl
     }
 
     /// <summary>
-    /// Set item lookup data (same as SkillPreviewControl)
+    /// Set item lookup data
     /// </summary>
     public void SetItemLookupData(List<ElementTable> tables, string dataPath)
     {
@@ -61,7 +61,7 @@ public partial class NpcShopPreviewControl : UserControl
         // Only the reader is created here. Icons and names stay unavailable until
         // SetItemCacheManager is called.
         _dataReader = new ElementDataReaderV2();
-        // NOTE: ItemTableService is NOT initialized here to avoid blocking UI.
+        // No item table is read here, to avoid blocking the UI.
         // Call SetItemCacheManager() instead after building the cache in background.
     }
 
@@ -126,7 +126,7 @@ public partial class NpcShopPreviewControl : UserControl
         });
         panel.Children.Add(idText);
 
-        // From cache (te01_itemlist) - ONLY show if item was found in cache
+        // From the item cache - ONLY show if item was found in cache
         var cacheEntry = _itemCacheManager?.GetItem(itemId);
         // Uncached items get only the ID line, the separator and the hint.
         if (cacheEntry != null)
@@ -1041,7 +1041,7 @@ public partial class NpcShopPreviewControl : UserControl
                 }
             }
 
-            // Fallback: Try main cache (te01_itemlist - item_table only)
+            // Fallback: Try the item cache over all item tables
             var cacheEntry = _itemCacheManager.GetItem(itemId);
             if (cacheEntry?.IconPathId != null && cacheEntry.IconPathId > 0)
             {
@@ -1622,7 +1622,7 @@ public partial class NpcShopPreviewControl : UserControl
             Background = System.Windows.Media.Brushes.Transparent
         };
 
-        // CLASSY CONTAINER (MATCHING PASTE TO COST)
+        // Rounded container, styled like the other dialogs
         var container = new System.Windows.Controls.Border
         {
             Background = new SolidColorBrush(Color.FromRgb(37, 37, 38)), // #252526
