@@ -306,7 +306,7 @@ namespace DalsaLix.Controls
                     // Update button text
                     clickedButton.Content = newTitle;
 
-                    // Save to mbTrade
+                    // Report the new title
                     ItemQuickEditRequested?.Invoke(this, new ItemQuickEditEventArgs
                     {
                         ItemId = 0, // Not an item edit
@@ -460,13 +460,12 @@ namespace DalsaLix.Controls
             };
 
             cancelBtn.Click += (s, ev) => dialog.Close();
-            var dialogRef = dialog;
-            dialogRef.PreviewKeyDown += (s, ev) =>
+            dialog.PreviewKeyDown += (s, ev) =>
             {
                 // Enter goes through the Rename button's click logic, so empty input is rejected
                 // the same way.
                 if (ev.Key == Key.Enter) { renameBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); ev.Handled = true; }
-                else if (ev.Key == Key.Escape) { dialogRef.Close(); ev.Handled = true; }
+                else if (ev.Key == Key.Escape) { dialog.Close(); ev.Handled = true; }
             };
 
             buttonPanel.Children.Add(cancelBtn);
@@ -530,7 +529,7 @@ namespace DalsaLix.Controls
             return pageIndex == 0 ? "Title" : "Title2";
         }
 
-        // Helper: Swap data between two tabs (Title and 30 slots with their requirements)
+        // Helper: Swap data between two tabs (Title and every slot with its requirements)
         private void SwapTabData(int indexA, int indexB)
         {
             if (_currentTradeData == null || indexA == indexB) return;
@@ -553,13 +552,11 @@ namespace DalsaLix.Controls
             updatedProps[titleFieldA] = valB!;
             updatedProps[titleFieldB] = valA!;
 
-            // Loop 30 slots
+            // Loop over the slots
             int tabNumA = indexA + 1;
             int tabNumB = indexB + 1;
 
-            // The literal 30 here, in ClearTabData and in GetItemTradeGroupFields, has to match
-            // ITEMS_PER_TAB.
-            for (int slot = 1; slot <= 30; slot++)
+            for (int slot = 1; slot <= ITEMS_PER_TAB; slot++)
             {
                 // Item ID & Quantity
                 SwapField($"Item_ID_{tabNumA}_{slot}", $"Item_ID_{tabNumB}_{slot}", updatedProps);
@@ -622,7 +619,7 @@ namespace DalsaLix.Controls
 
             // Clear slots
             int tabNum = pageIndex + 1;
-            for (int slot = 1; slot <= 30; slot++)
+            for (int slot = 1; slot <= ITEMS_PER_TAB; slot++)
             {
                 ClearField($"Item_ID_{tabNum}_{slot}", updatedProps);
                 ClearField($"Item_Quantity_{tabNum}_{slot}", updatedProps);
@@ -662,15 +659,13 @@ namespace DalsaLix.Controls
         {
             if (_currentTradeData == null) return;
 
-            int totalTabs = TABS_COUNT;
-
-            for (int i = deletedIndex; i < totalTabs - 1; i++)
+            for (int i = deletedIndex; i < TABS_COUNT - 1; i++)
             {
                 SwapTabData(i, i + 1);
             }
 
             // Clear the last tab (now empty)
-            ClearTabData(totalTabs - 1);
+            ClearTabData(TABS_COUNT - 1);
         }
 
         // MOVE LEFT (previous visible tab)
@@ -709,9 +704,8 @@ namespace DalsaLix.Controls
             if (!_buttonToTabIndex.TryGetValue(clickedButton, out int pageIndex)) return;
 
             // Find next visible tab (skip empty/hidden tabs)
-            int totalTabs = TABS_COUNT;
             int targetIndex = -1;
-            for (int i = pageIndex + 1; i < totalTabs; i++)
+            for (int i = pageIndex + 1; i < TABS_COUNT; i++)
             {
                 if (_buttonToTabIndex.ContainsValue(i))
                 {
@@ -763,7 +757,7 @@ namespace DalsaLix.Controls
             _currentTradeData[emptyField] = newTitle;
             System.Diagnostics.Debug.WriteLine($"[ItemTrade] Added tab: {emptyField} = '{newTitle}'");
 
-            // Save to mbTrade immediately
+            // Report the new title at once
             var args = new ItemQuickEditEventArgs
             {
                 ItemId = 0,
@@ -919,11 +913,10 @@ namespace DalsaLix.Controls
             };
 
             cancelBtn.Click += (s, ev) => dialog.Close();
-            var dialogRef = dialog;
-            dialogRef.PreviewKeyDown += (s, ev) =>
+            dialog.PreviewKeyDown += (s, ev) =>
             {
                 if (ev.Key == Key.Enter) { addBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); ev.Handled = true; }
-                else if (ev.Key == Key.Escape) { dialogRef.Close(); ev.Handled = true; }
+                else if (ev.Key == Key.Escape) { dialog.Close(); ev.Handled = true; }
             };
 
             buttonPanel.Children.Add(cancelBtn);
@@ -1233,12 +1226,8 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
             outerBorder.ContextMenu.Items.Add(pasteMenuItem);
 
             // Now add hover effect on outer border
-            var btnRef = containerGrid.Tag as Button;
-            if (btnRef != null)
-            {
-                outerBorder.MouseEnter += (s, e) => btnRef.Opacity = 1;
-                outerBorder.MouseLeave += (s, e) => btnRef.Opacity = 0;
-            }
+            outerBorder.MouseEnter += (s, e) => editButton.Opacity = 1;
+            outerBorder.MouseLeave += (s, e) => editButton.Opacity = 0;
 
             return outerBorder;
         }
@@ -1271,7 +1260,7 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
 
             var payload = new TradeSlotClipboardPayload
             {
-                Format = "TradeSlot221",
+                Format = TradeSlotClipboardPayload.Format221,
                 SourcePrefix = null,
                 Fields = fields
             };
@@ -1307,7 +1296,7 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
 
                 foreach (var kv in payload.Fields)
                 {
-                    string targetKey = payload.Format == "TradeSlot221"
+                    string targetKey = payload.Format == TradeSlotClipboardPayload.Format221
                         ? TradeSlotClipboardPayload.Rebase221KeyToSlot(kv.Key, page, item)
                         : kv.Key;
                     // Pasted values overwrite the row directly and can add keys that were not
@@ -1437,9 +1426,8 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
                     });
 
                     // Reload the current tab to show the changes
-                    int currentTabIndex = _currentTabIndex;
-                    LoadTabData(currentTabIndex);
-                    LoadImagesForTab(currentTabIndex);
+                    LoadTabData(_currentTabIndex);
+                    LoadImagesForTab(_currentTabIndex);
                 }
                 
                 e.Handled = true;
@@ -1472,15 +1460,14 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
         {
             var fields = new List<string>();
             int pageNum = tabIndex + 1;
-            int itemNum = slotIndex; // slotIndex is already 1-indexed
 
-            fields.Add($"Item_ID_{pageNum}_{itemNum}");
-            fields.Add($"Item_Quantity_{pageNum}_{itemNum}");
+            fields.Add($"Item_ID_{pageNum}_{slotIndex}");
+            fields.Add($"Item_Quantity_{pageNum}_{slotIndex}");
 
             for (int i = 1; i <= 3; i++)
             {
-                fields.Add($"Required_Item_{pageNum}_{itemNum}_{i}");
-                fields.Add($"Required_Item_Quantity_{pageNum}_{itemNum}_{i}");
+                fields.Add($"Required_Item_{pageNum}_{slotIndex}_{i}");
+                fields.Add($"Required_Item_Quantity_{pageNum}_{slotIndex}_{i}");
             }
 
             return fields;
@@ -1567,10 +1554,10 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
 
             // Add item name from cache
             string itemName = "Unknown Item";
-            var proper = _itemCacheManager?.GetItem(itemId);
-            if (proper != null)
+            var cachedItem = _itemCacheManager?.GetItem(itemId);
+            if (cachedItem != null)
             {
-                itemName = proper.Name;
+                itemName = cachedItem.Name;
             }
 
             var nameText = new TextBlock
@@ -1636,10 +1623,10 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
                             };
 
                             string reqItemName = "Unknown";
-                            var reqProper = _itemCacheManager?.GetItem(reqItemId);
-                            if (reqProper != null)
+                            var reqCachedItem = _itemCacheManager?.GetItem(reqItemId);
+                            if (reqCachedItem != null)
                             {
-                                reqItemName = reqProper.Name;
+                                reqItemName = reqCachedItem.Name;
                             }
 
                             var reqItemText = new TextBlock
@@ -1757,10 +1744,10 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
             var itemNumber = slotIndex + 1;
 
             // Item ID
-            var (itemIDBox, itemNameLabel) = CreateItemIDBox($"Item ID:", $"Item_ID", 0);
+            var (itemIDBox, itemNameLabel) = CreateItemIDBox("Item ID:", "Item_ID", 0);
 
             // Quantity
-            TextBox itemQuantityBox = CreateFieldBox($"Item Quantity:", $"Item_Quantity", 0, false);
+            TextBox itemQuantityBox = CreateFieldBox("Item Quantity:", "Item_Quantity", 0, false);
 
             // Required item 1
             var (req1Box, req1NameLabel) = CreateItemIDBox("Required Item 1 ID:", "Required_Item", 1);
@@ -2047,13 +2034,11 @@ for (int i = 0; i < ITEMS_PER_TAB; i++)
                         }
                     }
 
-                    var args_update = new ItemQuickEditEventArgs
+                    ItemQuickEditRequested?.Invoke(this, new ItemQuickEditEventArgs
                     {
                         ItemId = itemId,
                         UpdatedProperties = updatedProps
-                    };
-
-                    ItemQuickEditRequested?.Invoke(this, args_update);
+                    });
 
                     // Setting DialogResult closes the modal dialog.
                     dialog.DialogResult = true;

@@ -1523,7 +1523,7 @@ namespace DalsaLix.Controls
             }
             var payload = new TradeSlotClipboardPayload
             {
-                Format = "TradeSlot95",
+                Format = TradeSlotClipboardPayload.Format95,
                 SourcePrefix = dataPrefix,
                 Fields = fields
             };
@@ -1686,9 +1686,8 @@ namespace DalsaLix.Controls
                     });
 
                     // Reload current tab to show changes
-                    int _tab = _currentTabIndex;
-                    LoadTabData(_tab);
-                    LoadImagesForTab(_tab);
+                    LoadTabData(_currentTabIndex);
+                    LoadImagesForTab(_currentTabIndex);
                 }
                 e.Handled = true;
             }
