@@ -460,7 +460,7 @@ namespace DalsaLix
                     UpdatePStonePreview(); // Update perm stone preview
                     UpdateGiftBagPreviewControl(); // Update embedded gift bag preview
 
-                    // SPECIAL: Refresh drop rate column for Table 19/45 when SelectedRow directly changes
+                    // Refresh drop rate column for Table 19/45 when SelectedRow directly changes
                     // (e.g., navigation back to cache, file load, record selection)
                     if (ViewModel?.SelectedTable?.Id == 19 || ViewModel?.SelectedTable?.Id == 45)
                     {
@@ -848,7 +848,7 @@ namespace DalsaLix
             ViewModel.ItemCacheManager.UpdateItem(ViewModel.SelectedTable, ViewModel.SelectedRow, ViewModel.DataPath);
             Debug.WriteLine($"[ValueAdjustment] Updated cache for Table {tableId} Record {recordId}");
             
-            // MULTI-SELECT EDITING - Apply change to other selected records
+            // Multi-select editing - Apply change to other selected records
             if (ViewModel.SelectedRows.Count > 1)
             {
                 Debug.WriteLine($"[Multi-Edit] Applying {propertyName} = {newValue} to {ViewModel.SelectedRows.Count} records");
@@ -871,13 +871,12 @@ namespace DalsaLix
                         row[propertyName] = convertedValue;
                         Debug.WriteLine($"[Multi-Edit] Updated row ID={row.GetValueOrDefault("ID")} field {propertyName}");
                         
-                        // CRITICAL: Mark each record as dirty and update cache for DEL file writing
-                        int multiTableId = tableId;  // Same table for all selected records
-                        // A row without an ID is marked dirty under record ID 0.
+                        // Mark each record as dirty (all in the same table) so the save writes it to
+                        // elements.data. A row without an ID is marked dirty under record ID 0.
                         int multiRecordId = row.TryGetValue("ID", out var rowId) ? Convert.ToInt32(rowId) : 0;
-                        ViewModel.VersionCacheManager.MarkRecordDirty(multiTableId, multiRecordId);
+                        ViewModel.VersionCacheManager.MarkRecordDirty(tableId, multiRecordId);
                         
-                        // SYNC: Update both caches immediately
+                        // Update both caches immediately
                         if (ViewModel.SelectedTable != null)
                         {
                             ViewModel.VersionCacheManager.UpdateRecordInCache(ViewModel.SelectedTable, row, ViewModel.DataPath);
@@ -1047,7 +1046,7 @@ namespace DalsaLix
                 
                 foreach (var field in ViewModel.SelectedTable.Fields)
                 {
-                    // ✓ Look up value from the SPECIFIC row variable that was passed in
+                    // Look up value from the SPECIFIC row variable that was passed in
                     var value = row.GetValueOrDefault(field.Name);
                     var prop = new EditableProperty(field.Name, value, row);
                     props.Add(prop);
@@ -1330,10 +1329,10 @@ namespace DalsaLix
                     tableId,
                     () =>
                     {
-                        // Callback 1: Mark record as dirty for DEL file writing AND update main cache
+                        // Callback 1: Mark record as dirty for the save AND update main cache
                         // Both VersionCacheManager AND ItemCacheManager are updated so:
                         // - Main view reads updated values from cache
-                        // - DEL file will contain edited data when saved
+                        // - elements.data will contain edited data when saved
                         System.Diagnostics.Debug.WriteLine($"[MainWindow] Marking Table {tableId} Record {recordId} as DIRTY (from DropTablePreview callback)");
                         ViewModel.VersionCacheManager.MarkRecordDirty(tableId, recordId);
                         
@@ -1508,7 +1507,7 @@ namespace DalsaLix
         }
         
         /// <summary>
-        /// Handle callback when MonsterDropControl applies changes - mark unsaved changes
+        /// Handle callback when MonsterDropPreviewControl applies changes - mark unsaved changes
         /// </summary>
         private void MonsterDropPreviewControl_DropTableDataChanged(int tableId, int recordId, Dictionary<string, object?> updatedRowData)
         {

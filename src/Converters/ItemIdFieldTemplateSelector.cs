@@ -34,13 +34,13 @@ namespace DalsaLix.Converters
         {
             if (item is EditableProperty property)
             {
-                // DEBUG: Log table name and property key for addon files
+                // Trace table name and property key for addon files
                 if (property.TableName?.Contains("212") == true)  // Addon files
                 {
                     Debug.WriteLine($"📋 Selecting template for field '{property.Key}' in table '{property.TableName}'");
                 }
 
-                // HIGHEST PRIORITY: Drop rate fields
+                // Drop rate fields come first
                 // Monster drop rates
                 if (property.Key.StartsWith("Item_Drop_Chance_") || 
                     (property.Key.StartsWith("Materials_") && property.Key.EndsWith("_Probability")))
@@ -184,10 +184,7 @@ namespace DalsaLix.Converters
                     return RecipeTypeTemplate ?? DefaultTemplate ?? base.SelectTemplate(item, container);
                 }
 
-                // ============================================================================
-                // CENTRALIZED REFERENCE TABLE DETECTION
-                // ============================================================================
-                // Check all registered reference fields
+                // Reference fields registered in table_references.json
                 if (property.SourceTableId > 0 && !string.IsNullOrEmpty(property.Key) && 
                     TableReferenceManager.Instance.HasFieldMapping(property.SourceTableId, property.Key))
                 {

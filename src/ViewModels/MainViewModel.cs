@@ -140,7 +140,7 @@ namespace DalsaLix.ViewModels
         public event Action<ElementTable, Dictionary<string, object?>>? SearchNavigationRequested;
 
         /// <summary>
-        /// Dark Mode toggle state. Set by MainWindow on startup from ThemeManager.
+        /// Dark Mode toggle state.
         /// </summary>
         [ObservableProperty]
         private bool _isDarkMode = false;
@@ -246,7 +246,7 @@ namespace DalsaLix.ViewModels
         }
 
         /// <summary>
-        /// Public method to notify that SelectedRow has changed - called from RowItemsControl
+        /// Public method to notify that SelectedRow has changed - called from MainWindow
         /// </summary>
         public void NotifySelectedRowChanged()
         {
