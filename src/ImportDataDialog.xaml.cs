@@ -38,7 +38,7 @@ namespace DalsaLix
             {
                 Filter = "Text Files (*.txt)|*.txt|All Files (*.*)|*.*",
                 Title = "Select Import Files (can select multiple)",
-                Multiselect = true  // ✅ Enable multi-select
+                Multiselect = true  // Enable multi-select
             };
 
             if (openFileDialog.ShowDialog() == true)
